@@ -3,7 +3,7 @@ using System.Runtime.InteropServices;
 using ExcelDna.Integration;
 using NorleRix.License;
 
-namespace NorleRix
+namespace NorleRix.AddIn
 {
     [ComVisible(false)]
     internal sealed class NorleRix : IExcelAddIn

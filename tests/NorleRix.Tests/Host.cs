@@ -99,6 +99,46 @@ namespace NorleRix.Tests
             return seen;
         }
 
+        /// <summary>
+        /// Starts stubs/Services on a free loopback port (and the QGIS endpoint on qgisPort when given),
+        /// points TABLEGIS_SERVICE_BASE at it, and stops it when disposed.
+        /// </summary>
+        public static Services StartServices(int qgisPort = 0) { return new Services(qgisPort); }
+
+        public sealed class Services : IDisposable
+        {
+            private readonly System.Diagnostics.Process _p;
+            private readonly List<string> _lines = new List<string>();
+            public string Base { get; }
+
+            public Services(int qgisPort)
+            {
+                var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+                l.Start();
+                int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+                l.Stop();
+                string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Services", "bin", "Debug", "net48", "Services.exe"));
+                _p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --port {port}" + (qgisPort > 0 ? " --qgis-port " + qgisPort : ""))
+                {
+                    UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8
+                });
+                _p.OutputDataReceived += (s, e) => { if (e.Data != null) lock (_lines) _lines.Add(e.Data); };
+                _p.BeginOutputReadLine();
+                for (int i = 0; i < 100 && Output.Count == 0; i++) System.Threading.Thread.Sleep(50);
+                Base = "http://127.0.0.1:" + port;
+                Environment.SetEnvironmentVariable("TABLEGIS_SERVICE_BASE", Base);
+            }
+
+            /// <summary>The lines the program printed: one per request it answered.</summary>
+            public List<string> Output { get { lock (_lines) return new List<string>(_lines); } }
+
+            public void Dispose()
+            {
+                Environment.SetEnvironmentVariable("TABLEGIS_SERVICE_BASE", null);
+                try { _p.Kill(); _p.WaitForExit(2000); } catch { }
+            }
+        }
+
         public static IEnumerable<Control> AllControls(Control root)
         {
             foreach (Control c in root.Controls)

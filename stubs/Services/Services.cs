@@ -46,15 +46,29 @@ namespace Services
         public string this[string name] { get { return Form[name] ?? Query[name]; } }
     }
 
+    /// <summary>The service hosts a route class answers, e.g. [Hosts("license.example")].</summary>
+    [AttributeUsage(AttributeTargets.Class)]
+    internal class HostsAttribute : Attribute
+    {
+        public HostsAttribute(params string[] names) { Names = names; }
+        public string[] Names { get; }
+    }
+
     internal static class Program
     {
         /// <summary>The folder of the services' data (data/ beside the program unless --data is given).</summary>
         public static string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
 
-        /// <summary>Routes by host; each gets the call with the path after the host.</summary>
-        private static readonly Dictionary<string, Func<Call, Reply>> Hosts = new Dictionary<string, Func<Call, Reply>>(StringComparer.OrdinalIgnoreCase)
+        /// <summary>Routes by host, from each class marked [Hosts]: its static Handle(Call) gets the path after the host.</summary>
+        private static readonly Dictionary<string, Func<Call, Reply>> Hosts = new Dictionary<string, Func<Call, Reply>>(StringComparer.OrdinalIgnoreCase);
+
+        static Program()
         {
-        };
+            foreach (var t in typeof(Program).Assembly.GetTypes())
+                foreach (HostsAttribute a in t.GetCustomAttributes(typeof(HostsAttribute), false))
+                    foreach (var host in a.Names)
+                        Hosts[host] = (Func<Call, Reply>)Delegate.CreateDelegate(typeof(Func<Call, Reply>), t.GetMethod("Handle"));
+        }
 
         private static int Main(string[] args)
         {

@@ -59,15 +59,21 @@ namespace Services
         /// <summary>The folder of the services' data (data/ beside the program unless --data is given).</summary>
         public static string Data = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "data");
 
-        /// <summary>Routes by host, from each class marked [Hosts]: its static Handle(Call) gets the path after the host.</summary>
-        private static readonly Dictionary<string, Func<Call, Reply>> Hosts = new Dictionary<string, Func<Call, Reply>>(StringComparer.OrdinalIgnoreCase);
+        /// <summary>
+        /// Routes by host, from each class marked [Hosts]: its static Handle(Call) gets the path after
+        /// the host and returns null for a path it does not serve, so several classes can share a host.
+        /// </summary>
+        private static readonly Dictionary<string, List<Func<Call, Reply>>> Hosts = new Dictionary<string, List<Func<Call, Reply>>>(StringComparer.OrdinalIgnoreCase);
 
         static Program()
         {
             foreach (var t in typeof(Program).Assembly.GetTypes())
                 foreach (HostsAttribute a in t.GetCustomAttributes(typeof(HostsAttribute), false))
                     foreach (var host in a.Names)
-                        Hosts[host] = (Func<Call, Reply>)Delegate.CreateDelegate(typeof(Func<Call, Reply>), t.GetMethod("Handle"));
+                    {
+                        if (!Hosts.ContainsKey(host)) Hosts[host] = new List<Func<Call, Reply>>();
+                        Hosts[host].Add((Func<Call, Reply>)Delegate.CreateDelegate(typeof(Func<Call, Reply>), t.GetMethod("Handle")));
+                    }
         }
 
         private static int Main(string[] args)
@@ -106,21 +112,23 @@ namespace Services
                 Query = HttpUtility.ParseQueryString(req.Url.Query, Encoding.UTF8),
                 Form = HttpUtility.ParseQueryString(body, Encoding.UTF8)
             };
-            Reply reply;
-            Func<Call, Reply> route = null;
+            Reply reply = null;
+            List<Func<Call, Reply>> routes;
             if (qgis)
             {
                 call.Path = path;
-                route = Qgis.Handle;
+                routes = new List<Func<Call, Reply>> { Qgis.Handle };
             }
             else
             {
                 // /<host>/<path>
                 string[] parts = path.TrimStart('/').Split(new[] { '/' }, 2);
                 call.Path = "/" + (parts.Length > 1 ? parts[1] : "");
-                Hosts.TryGetValue(parts[0], out route);
+                Hosts.TryGetValue(parts[0], out routes);
             }
-            reply = route == null ? Reply.NotFound() : route(call) ?? Reply.NotFound();
+            foreach (var route in routes ?? new List<Func<Call, Reply>>())
+                if ((reply = route(call)) != null) break;
+            reply = reply ?? Reply.NotFound();
             Console.WriteLine($"{req.HttpMethod} {req.Url.PathAndQuery} {(body.Length > 0 ? body + " " : "")}-> {reply.Status}");
             ctx.Response.StatusCode = reply.Status;
             ctx.Response.ContentType = reply.ContentType;

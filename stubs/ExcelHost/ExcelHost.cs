@@ -238,10 +238,11 @@ namespace ExcelHost
                     {
                         if (!Visible(c) || c.Ancestors().Any(a => a != group && a.Ancestors().Contains(group) && !Visible(a))) continue;
                         string mark = c.Attribute("getImage") != null && Callback(c, "getImage") != null ? " *" : "";
-                        Console.WriteLine("    " + Label(c) + " (" + (string)c.Attribute("id") + ")" + mark);
+                        string indent = new string(' ', 2 * c.Ancestors().TakeWhile(a => a != group).Count() + 4);
+                        Console.WriteLine(indent + Label(c) + " (" + (string)c.Attribute("id") + ")" + mark);
                         if (c.Name.LocalName == "dynamicMenu")
                             foreach (var b in MenuContent(c))
-                                Console.WriteLine("      " + Label(b) + " (" + (string)b.Attribute("id") + ")");
+                                Console.WriteLine(indent + "  " + Label(b) + " (" + (string)b.Attribute("id") + ")");
                     }
                 }
             }

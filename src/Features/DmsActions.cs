@@ -31,7 +31,7 @@ namespace NorleRix.Features
             }, "度分秒→十进制");
         }
 
-        private static void ProcessDmsConversion(Func<object, string> converter, string actionName)
+        internal static void ProcessDmsConversion(Func<object, string> converter, string actionName)
         {
             object[,] selected = SelectionHelper.ReadSelection();
             if (selected == null)

@@ -34,7 +34,7 @@ namespace NorleRix.Features {
         /// One shared client with a 20-second timeout serves every request.
         /// </summary>
         private static readonly HttpClient _http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        private const string Base = "https://market.example/lanhanup/market/features/";
+        private static readonly string Base = ServiceUrl.Resolve("https://market.example/lanhanup/market/features/");
         private static string Root { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TableGIS", "features"); } }
 
         private static Dictionary<string, object> _index = null;   // 小功能（非 host 段）—— 市场列表只看这张

@@ -121,7 +121,7 @@ namespace NorleRix.Features
                         lonSb.Append(lons[j].ToString(CultureInfo.InvariantCulture));
                     }
 
-                    string url = $"https://api.open-meteo.com/v1/elevation?latitude={latSb}&longitude={lonSb}";
+                    string url = ServiceUrl.Resolve($"https://api.open-meteo.com/v1/elevation?latitude={latSb}&longitude={lonSb}");
 
                     try
                     {

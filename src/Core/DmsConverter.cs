@@ -48,7 +48,7 @@ namespace NorleRix.Core
                 double m = double.Parse(match.Groups[2].Value);
                 double s = double.Parse(match.Groups[3].Value);
                 // For example, 116°24'30.5" gives 116 + 24/60 + 30.5/3600 ≈ 116.408472.
-                return (d < 0 ? -1 : 1) * (Math.Abs(d) + m / 60 + s / 3600);
+                return (match.Groups[1].Value.StartsWith("-") ? -1 : 1) * (Math.Abs(d) + m / 60 + s / 3600);
             }
 
             // 纯十进制度

@@ -337,6 +337,7 @@ namespace NorleRix.Features
                     return;
                 }
 
+                if (settings.AutoClear) HttpGet($"http://{QGIS_DEFAULT_HOST}/clear_markers", HTTP_TIMEOUT_MS);
                 // 逐个发送跳转请求
                 int success = 0, failed = 0;
                 foreach (var (lng, lat, name) in points)

@@ -59,7 +59,8 @@ namespace NorleRix.Tests
 
         /// <summary>
         /// Runs the action while a timer answers each dialog it opens: a dialog with a text box gets the
-        /// next answer typed in and OK (a null answer cancels); any other is closed with OK.
+        /// next answer typed in and OK (a null answer cancels); one with a button labelled as the next
+        /// answer (e.g. "Yes") gets that button clicked; any other is closed with OK.
         /// Returns the text of every dialog seen, in order.
         /// </summary>
         public static List<string> Run(System.Action action, params string[] answers)
@@ -88,6 +89,8 @@ namespace NorleRix.Tests
                             f.DialogResult = DialogResult.OK;
                             continue;
                         }
+                        var pick = box == null && queue.Count > 0 ? AllControls(f).OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == queue.Peek()) : null;
+                        if (pick != null) { queue.Dequeue(); pick.PerformClick(); continue; }
                         f.DialogResult = DialogResult.OK;
                         f.Close();
                     }

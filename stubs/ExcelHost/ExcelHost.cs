@@ -256,8 +256,12 @@ namespace ExcelHost
                 foreach (var menu in _ui.Descendants().Where(d => d.Name.LocalName == "dynamicMenu"))
                     all.AddRange(MenuContent(menu).Where(d => (string)d.Attribute("id") == id));
             var control = all.FirstOrDefault(d => d.Attribute("onAction") != null);
-            if (control == null) { Console.Error.WriteLine("no control with onAction: " + id); return; }
-            Callback(control, "onAction");
+            if (control != null) { Callback(control, "onAction"); return; }
+            // An id with no control of its own (one the market runs, e.g. btnContactFeedback) goes
+            // to the ribbon's onAction callback, as the market's run does.
+            var any = _ui.Descendants().FirstOrDefault(d => d.Attribute("onAction") != null);
+            Console.WriteLine("(" + id + " is not on the ribbon: calling " + (string)any.Attribute("onAction") + " with it)");
+            Call((string)any.Attribute("onAction"), new Control { Id = id });
         }
     }
 }

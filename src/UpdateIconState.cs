@@ -62,7 +62,7 @@ namespace NorleRix
                 Log($"[UpdateIconState] LocalBuild={LocalBuild}");
 
                 // 请求
-                var url = "https://updates.example/api/version.php";
+                var url = ServiceUrl.Resolve("https://updates.example/api/version.php");
                 Log("[UpdateIconState] POST " + url + " platform=" + platform);
                 var content = new StringContent("platform=" + platform, Encoding.UTF8, "application/x-www-form-urlencoded");
                 // Blocks the calling thread, for up to the 8-second client timeout.

@@ -41,7 +41,7 @@ namespace NorleRix.License
             try
             {
                 var content  = new StringContent(sb.ToString(), Encoding.UTF8, "application/x-www-form-urlencoded");
-                var response = _http.PostAsync(ACTIVATE_URL, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                var response = _http.PostAsync(ServiceUrl.Resolve(ACTIVATE_URL), content).ConfigureAwait(false).GetAwaiter().GetResult();
                 string body  = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 return ParseApiResult(body);
             }
@@ -66,7 +66,7 @@ namespace NorleRix.License
             try
             {
                 var content  = new StringContent(sb.ToString(), Encoding.UTF8, "application/x-www-form-urlencoded");
-                var response = _http.PostAsync(VERIFY_URL, content).ConfigureAwait(false).GetAwaiter().GetResult();
+                var response = _http.PostAsync(ServiceUrl.Resolve(VERIFY_URL), content).ConfigureAwait(false).GetAwaiter().GetResult();
                 string body  = response.Content.ReadAsStringAsync().ConfigureAwait(false).GetAwaiter().GetResult();
                 return ParseApiResult(body);
             }

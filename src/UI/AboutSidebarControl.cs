@@ -176,7 +176,7 @@ namespace NorleRix.UI
                     byte[] imgData;
                     using (var wc = new WebClient())
                     {
-                        imgData = await wc.DownloadDataTaskAsync("https://www.maps-tool.example/weixin.png");
+                        imgData = await wc.DownloadDataTaskAsync(ServiceUrl.Resolve("https://www.maps-tool.example/weixin.png"));
                     }
                     // An empty response leaves the box hidden.
                     if (imgData == null || imgData.Length == 0) return;
@@ -363,7 +363,7 @@ namespace NorleRix.UI
                 var httpContent = new System.Net.Http.StringContent(body, System.Text.Encoding.UTF8, "application/x-www-form-urlencoded");
                 // Not awaited, so the method returns at once. The continuation runs off the UI
                 // thread, which is why it posts back through BeginInvoke.
-                clientHttp.PostAsync("https://www.maps-tool.example/upload/api/feedback.php", httpContent)
+                clientHttp.PostAsync(ServiceUrl.Resolve("https://www.maps-tool.example/upload/api/feedback.php"), httpContent)
                     .ContinueWith(t =>
                     {
                         clientHttp.Dispose();

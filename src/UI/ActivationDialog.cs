@@ -229,7 +229,7 @@ namespace NorleRix.UI
                 using (var wc = new WebClient())
                 {
                     // TickCount makes each request URL different, so a cached image is not reused.
-                    byte[] data = await wc.DownloadDataTaskAsync("https://www.qr-images.example/weixin.png?t=" + Environment.TickCount);
+                    byte[] data = await wc.DownloadDataTaskAsync(ServiceUrl.Resolve("https://www.qr-images.example/weixin.png?t=" + Environment.TickCount));
                     if (data != null && data.Length > 0)
                     {
                         using (var ms = new System.IO.MemoryStream(data))

@@ -13,7 +13,10 @@ namespace NorleRix.UI
             FormBorderStyle = FormBorderStyle.FixedDialog;
             MaximizeBox = false;
             MinimizeBox = false;
-            ClientSize = new System.Drawing.Size(panel.Width, panel.Height);
+            // 控件没有设定高度：窗口按内容最低处定高
+            int bottom = 0;
+            foreach (Control c in panel.Controls) bottom = System.Math.Max(bottom, c.Bottom);
+            ClientSize = new System.Drawing.Size(panel.Width, bottom + 12);
             Controls.Add(panel);
         }
     }

@@ -103,7 +103,7 @@ namespace NorleRix.Tests
         /// Starts stubs/Services on a free loopback port (and the QGIS endpoint on qgisPort when given),
         /// points TABLEGIS_SERVICE_BASE at it, and stops it when disposed.
         /// </summary>
-        public static Services StartServices(int qgisPort = 0) { return new Services(qgisPort); }
+        public static Services StartServices(int qgisPort = 0, string data = null) { return new Services(qgisPort, data); }
 
         public sealed class Services : IDisposable
         {
@@ -111,14 +111,14 @@ namespace NorleRix.Tests
             private readonly List<string> _lines = new List<string>();
             public string Base { get; }
 
-            public Services(int qgisPort)
+            public Services(int qgisPort, string data = null)
             {
                 var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
                 l.Start();
                 int port = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
                 l.Stop();
                 string exe = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "..", "..", "..", "..", "..", "stubs", "Services", "bin", "Debug", "net48", "Services.exe"));
-                _p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --port {port}" + (qgisPort > 0 ? " --qgis-port " + qgisPort : ""))
+                _p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("mono", $"\"{exe}\" --port {port}" + (qgisPort > 0 ? " --qgis-port " + qgisPort : "") + (data != null ? $" --data \"{data}\"" : ""))
                 {
                     UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = System.Text.Encoding.UTF8
                 });

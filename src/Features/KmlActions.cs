@@ -1,3 +1,4 @@
+using System;
 using System.Collections.Generic;
 using System.Windows.Forms;
 using NorleRix.Core;
@@ -12,7 +13,7 @@ namespace NorleRix.Features
     /// </summary>
     internal static class KmlActions
     {
-        public static void GoogleOpenKML()
+        public static void GoogleOpenKML(Action<string> open = null, string app = "Google Earth")
         {
             var data = SelectionHelper.ReadSelection();
             if (data == null) { MessageBox.Show("请先选择数据区域！", "TableGIS"); return; }
@@ -52,10 +53,10 @@ namespace NorleRix.Features
 
             string kmlContent = KmlGenerator.GenerateSimplePointKML(points);
             string filePath = FileHelper.SaveKmlToTemp(kmlContent, null);
-            FileHelper.OpenFileNoPopup(filePath);
+            (open ?? FileHelper.OpenFileNoPopup)(filePath);
         }
 
-        public static void GenerateSectorKML()
+        public static void GenerateSectorKML(Action<string> open = null, string app = "Google Earth")
         {
             var data = SelectionHelper.ReadSelection();
             if (data == null) { MessageBox.Show("请先选择数据区域！", "TableGIS"); return; }
@@ -115,11 +116,11 @@ namespace NorleRix.Features
 
             string kmlContent = KmlGenerator.GenerateSectorKML(sites, 0.6, 16);
             string filePath = FileHelper.SaveKmlToTemp(kmlContent, null);
-            FileHelper.OpenFileNoPopup(filePath);
-            MessageBox.Show($"扇区KML已生成！\n共 {sites.Count} 个扇区。\n文件已保存并在 Google Earth 中打开。", "TableGIS");
+            (open ?? FileHelper.OpenFileNoPopup)(filePath);
+            MessageBox.Show($"扇区KML已生成！\n共 {sites.Count} 个扇区。\n文件已保存并在 {app} 中打开。", "TableGIS");
         }
 
-        public static void GenerateCoverageCircleKML()
+        public static void GenerateCoverageCircleKML(Action<string> open = null, string app = "Google Earth")
         {
             double radius;
             // The radius is asked for before the selection is read, so cancelling leaves nothing
@@ -161,8 +162,8 @@ namespace NorleRix.Features
 
             string kmlContent = KmlGenerator.GenerateCoverageCircleKML(sites, radius, 0.6);
             string filePath = FileHelper.SaveKmlToTemp(kmlContent, null);
-            FileHelper.OpenFileNoPopup(filePath);
-            MessageBox.Show($"覆盖圆KML已生成！\n共 {sites.Count} 个站点，半径 {radius} 米。\n文件已保存并在 Google Earth 中打开。", "TableGIS");
+            (open ?? FileHelper.OpenFileNoPopup)(filePath);
+            MessageBox.Show($"覆盖圆KML已生成！\n共 {sites.Count} 个站点，半径 {radius} 米。\n文件已保存并在 {app} 中打开。", "TableGIS");
         }
 
         /// <summary>

@@ -82,6 +82,7 @@ namespace NorleRix.Tests
                         {
                             string answer = queue.Dequeue();
                             if (answer == null) { f.DialogResult = DialogResult.Cancel; continue; }
+                            box.Text = ""; // an up-down box (Mono) counts typing from the second change
                             box.Text = answer;
                             var ok = AllControls(f).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.OK) ?? f.AcceptButton as Button;
                             if (ok != null) { ok.PerformClick(); if (f.Visible) f.DialogResult = DialogResult.OK; continue; }

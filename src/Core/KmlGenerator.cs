@@ -37,7 +37,7 @@ namespace NorleRix.Core
         private static readonly string[] Palette = { "0000ff", "00ff00", "ff0000", "00ffff", "ff00ff", "ffff00", "0080ff", "ff0080" };
 
         /// <summary>
-        /// 识别表头各列：返回键 -> 列号，每个键取第一个匹配的列；数字单元格不是列名。一列都不认识时返回空表。
+        /// 识别表头各列：返回键 -> 列号，每个键取第一个匹配的列（数字单元格不含关键字，不会匹配）。一列都不认识时返回空表。
         /// </summary>
         public static Dictionary<string, int> AnalyzeColumns(object[] header)
         {
@@ -48,7 +48,7 @@ namespace NorleRix.Core
                 for (int c = 0; c < header.Length; c++)
                 {
                     string text = header[c]?.ToString().Trim().ToLowerInvariant();
-                    if (string.IsNullOrEmpty(text) || taken.Contains(c) || double.TryParse(text, out _)) continue;
+                    if (string.IsNullOrEmpty(text) || taken.Contains(c)) continue;
                     var tokens = Regex.Split(text, "[^a-z]+");
                     if (words.Any(w => w[0] < 128 ? tokens.Contains(w) : text.Contains(w))) { map[key] = c; taken.Add(c); break; }
                 }

@@ -94,8 +94,8 @@ namespace NorleRix.Tests
         [Fact]
         public void AnalyzeColumns_WholeWordsFirstColumnOneKeyEach()
         {
-            var m = KmlGenerator.AnalyzeColumns(new object[] { "Site Name", "Latitude", "Plate", "Longitude", "AZ", "小区频段", "总下倾", "lng", 116.0 });
-            Assert.Equal("azimuth=4 band=5 lat=1 lng=3 name=0 totalTilt=6", string.Join(" ", m.OrderBy(k => k.Key, StringComparer.Ordinal).Select(k => k.Key + "=" + k.Value)));
+            var m = KmlGenerator.AnalyzeColumns(new object[] { "小区频段", "Plate", "Latitude", "Longitude", "AZ", "Site Name", "总下倾", "lng", 116.0 });
+            Assert.Equal("azimuth=4 band=0 lat=2 lng=3 name=5 totalTilt=6", string.Join(" ", m.OrderBy(k => k.Key, StringComparer.Ordinal).Select(k => k.Key + "=" + k.Value)));
             Assert.Empty(KmlGenerator.AnalyzeColumns(new object[] { 116.3, "39.9", null }));
         }
     }

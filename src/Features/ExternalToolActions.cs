@@ -133,7 +133,7 @@ namespace NorleRix.Features
                     var sb = new StringBuilder();
                     sb.Append("hardware_hash=").Append(Uri.EscapeDataString(hwHash));
                     sb.Append("&platform=").Append(Uri.EscapeDataString(platform));
-                    var data = client.UploadData("https://addin-service.example/lanhanup/api/aoi_token.php", Encoding.UTF8.GetBytes(sb.ToString()));
+                    var data = client.UploadData(ServiceUrl.Resolve("https://addin-service.example/lanhanup/api/aoi_token.php"), Encoding.UTF8.GetBytes(sb.ToString()));
                     string response = Encoding.UTF8.GetString(data);
                     // Parse JSON manually (no external lib)
                     if (response.Contains("\"ok\":true") && response.Contains("\"token\":\""))

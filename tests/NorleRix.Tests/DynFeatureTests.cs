@@ -29,7 +29,13 @@ namespace NorleRix.Tests
             Assert.True(DynFeatureLoader.RefreshIndex());
         }
 
-        public void Dispose() { _svc.Dispose(); }
+        public void Dispose()
+        {
+            _svc.Dispose();
+            Set("_installed", null);
+            Set("_hosts", null);
+            if (Directory.Exists(AppData("features"))) Directory.Delete(AppData("features"), true);
+        }
 
         static void Set(string field, object value) { typeof(DynFeatureLoader).GetField(field, BindingFlags.NonPublic | BindingFlags.Static).SetValue(null, value); }
 
@@ -53,7 +59,8 @@ namespace NorleRix.Tests
             Assert.True(Ok(DynFeatureLoader.Install(Exe)));
             Assert.True(File.Exists(_host));
             Assert.Equal(_host, DynFeatureLoader.ResolveHostExe("filetools"));
-            Assert.True(Ok(DynFeatureLoader.Run(Exe)));
+            Assert.Equal(_host.Replace('\\', '/') + " dupfind", ToolLog.Line(() => Assert.True(Ok(DynFeatureLoader.Run(Exe)))));
+            Assert.Equal(_host.Replace('\\', '/') + " xlsx2csv", ToolLog.Line(ExternalToolActions.LaunchXlsx2Csv));
         }
 
         [Fact]

@@ -50,23 +50,10 @@ namespace NorleRix.Tests
         }
 
         [Fact]
-        public void FilePage_InstalledHostElseBundledExe()
+        public void FilePage_BundledExeWithoutDownloadedHost()
         {
+            // With no host downloaded, the bundled program opens the page (DynFeatureTests covers the downloaded one).
             Assert.EndsWith("/filetools/SytavioFileTools.exe rename", ToolLog.Line(() => ExternalToolActions.LaunchFileToolPage("rename")));
-            // A host of the version the market index lists, installed as DynFeatureLoader records it.
-            string host = Path.Combine(Path.GetTempPath(), "tg_host_" + Guid.NewGuid().ToString("N"), "FileHost.exe");
-            Directory.CreateDirectory(Path.GetDirectoryName(host));
-            File.Copy(Path.Combine(Dir, "filetools", "SytavioFileTools.exe"), host);
-            var index = typeof(DynFeatureLoader).GetField("_hostsIndex", BindingFlags.NonPublic | BindingFlags.Static);
-            var hosts = typeof(DynFeatureLoader).GetField("_hosts", BindingFlags.NonPublic | BindingFlags.Static);
-            object oldIndex = index.GetValue(null), oldHosts = hosts.GetValue(null);
-            try
-            {
-                index.SetValue(null, new Dictionary<string, Dictionary<string, object>> { ["filetools"] = new Dictionary<string, object> { ["ver"] = "2" } });
-                hosts.SetValue(null, new Dictionary<string, DynFeatureLoader.HostInfo> { ["filetools"] = new DynFeatureLoader.HostInfo { Ver = "2", Path = host } });
-                Assert.Equal(host + " xlsx2csv", ToolLog.Line(ExternalToolActions.LaunchXlsx2Csv));
-            }
-            finally { index.SetValue(null, oldIndex); hosts.SetValue(null, oldHosts); }
         }
 
         [Fact]

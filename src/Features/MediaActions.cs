@@ -11,6 +11,7 @@ using NorleRix.ExcelIntegration;
 using NorleRix.UI;
 using ZXing;
 using ZXing.Common;
+using ZXing.QrCode;
 
 namespace NorleRix.Features
 {
@@ -87,7 +88,7 @@ namespace NorleRix.Features
                     BarcodeWriter w = new BarcodeWriter
                     {
                         Format = BarcodeFormat.QR_CODE,
-                        Options = new EncodingOptions { Width = 320, Height = 320, Margin = 2 }
+                        Options = new QrCodeEncodingOptions { Width = 320, Height = 320, Margin = 2, CharacterSet = "UTF-8" }
                     };
                     // Encoder exceptions become null, so one bad value skips its row instead of
                     // ending the run.
@@ -172,7 +173,7 @@ namespace NorleRix.Features
                 {
                     bmp.Save(tmp, ImageFormat.Png);
                     Range outCell = (Range)sheet.Cells[sel.Row + i - 1, outCol];
-                    float cw = Convert.ToSingle((double)outCell.Width) * 7f;
+                    float cw = Convert.ToSingle((double)outCell.Width);
                     float ch = Convert.ToSingle((double)outCell.Height);
                     float side = Math.Min(cw, ch);
                     float left = Convert.ToSingle((double)outCell.Left) + (cw - side) / 2f;
@@ -375,7 +376,7 @@ namespace NorleRix.Features
                     // the next cell.
                     try
                     {
-                        float w = Convert.ToSingle((double)cell.Width) * 7f, h = Convert.ToSingle((double)cell.Height);
+                        float w = Convert.ToSingle((double)cell.Width), h = Convert.ToSingle((double)cell.Height);
                         Shape pic = sheet.Shapes.AddPicture(ofd.FileNames[i], Microsoft.Office.Core.MsoTriState.msoFalse, Microsoft.Office.Core.MsoTriState.msoCTrue,
                             Convert.ToSingle((double)cell.Left), Convert.ToSingle((double)cell.Top), w, h);
                         pic.Placement = Microsoft.Office.Interop.Excel.XlPlacement.xlMoveAndSize;
@@ -393,7 +394,7 @@ namespace NorleRix.Features
         internal static void ImgFit()
         {
             int fitted = ForEachShapeInRange(delegate(Shape shape, Range cell) {
-                float w = Convert.ToSingle((double)cell.Width) * 7f, h = Convert.ToSingle((double)cell.Height);
+                float w = Convert.ToSingle((double)cell.Width), h = Convert.ToSingle((double)cell.Height);
                 shape.Left = Convert.ToSingle((double)cell.Left);
                 shape.Top = Convert.ToSingle((double)cell.Top);
                 shape.Width = w;

@@ -43,7 +43,7 @@ namespace NorleRix.Features
         public static void AoweiPointFromSelection()
         {
             string exe = GetOmapOrAsk();
-            if (exe != null) KmlActions.GoogleOpenKML(f => OpenInOmap(exe, f), APP_NAME);
+            if (exe != null) KmlActions.GoogleOpenKML(f => OpenInOmap(exe, f));
         }
 
         public static void AoweiSectorFromSelection()

@@ -13,7 +13,7 @@ namespace NorleRix.Features
     /// </summary>
     internal static class KmlActions
     {
-        public static void GoogleOpenKML(Action<string> open = null, string app = "Google Earth")
+        public static void GoogleOpenKML(Action<string> open = null)
         {
             var data = SelectionHelper.ReadSelection();
             if (data == null) { MessageBox.Show("请先选择数据区域！", "TableGIS"); return; }

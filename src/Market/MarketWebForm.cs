@@ -25,7 +25,7 @@ namespace NorleRix.Market
 
         // 设计基准尺寸(96DPI=100%)；OnLoad 按窗体所在屏的真实 DPI 换算为客户区像素
         private const int DesignW = 780, DesignH = 720;
-        private static readonly string DynFeatureBase = ServiceUrl.Resolve("https://market.example/lanhanup/market/features/");
+        private const string DynFeatureBase = "https://downloads.example/market/features/";
 
         [DllImport("user32.dll")] private static extern uint GetDpiForWindow(IntPtr hWnd);
         /// <summary>窗体实际所在屏的真实 DPI（OnLoad 时句柄已存在，能取到正确屏）。</summary>

@@ -67,6 +67,12 @@ namespace NorleRix.Features
 
             string msg = $"翻译完成！\n成功 {ok} 个";
             if (fail > 0) msg += $"，失败 {fail} 个";
+            if (key != null && ok == 0 && fail > 0)
+            {
+                // 全部失败多半是 id 或密钥不对：清除已保存的，下次运行重新询问
+                DropKey(provider);
+                msg += "\n已清除保存的 id 和密钥，下次运行时将重新询问。";
+            }
             msg += "\n结果已复制到剪贴板，请在右侧空白列直接粘贴即可。";
             ClipboardHelper.CopyAndNotify(string.Join("\n", lines), msg);
         }
@@ -120,6 +126,19 @@ namespace NorleRix.Features
         {
             using (algorithm)
                 return string.Concat(algorithm.ComputeHash(Encoding.UTF8.GetBytes(s)).Select(b => b.ToString("x2")));
+        }
+
+        /// <summary>从 translate_keys.json 删除某接口的 id 和密钥，其他接口的保留。</summary>
+        private static void DropKey(string provider)
+        {
+            string path = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "TableGIS", KEYS_FILE);
+            var ser = new JavaScriptSerializer();
+            try
+            {
+                var keys = ser.Deserialize<Dictionary<string, ApiKey>>(File.ReadAllText(path));
+                if (keys.Remove(provider)) File.WriteAllText(path, ser.Serialize(keys));
+            }
+            catch { }
         }
 
         /// <summary>

@@ -36,9 +36,21 @@ namespace NorleRix.Tests
         [Fact]
         public void WrongBaiduKey_EveryCellFails()
         {
-            var seen = Go("baidu", 1, "20240501000001,wrong")[0];
-            Assert.Equal("翻译失败\t翻译失败\t", Clipboard);
-            Assert.Contains(seen, s => s.Contains("失败 2 个"));
+            Go("youdao", 1, "5a1c9e3f7b2d4e60,ydSecret3Hn8Wq");
+            List<string> wrong, right;
+            using (StartServices())
+            {
+                wrong = Run(() => TranslateActions.Translate("baidu"), "20240501000001,wrong");
+                Assert.Equal("翻译失败\t翻译失败\t", Clipboard);
+                Assert.DoesNotContain("baidu", File.ReadAllText(AppData("translate_keys.json")));
+                right = Run(() => TranslateActions.Translate("baidu"), "20240501000001,bdKey7Qm2xLp9");
+            }
+            Assert.Contains(wrong, s => s.Contains("失败 2 个") && s.Contains("下次运行时将重新询问"));
+            Assert.Equal(2, right.Count); // asked again, then done
+            Assert.Equal("China Mobile base station\t早上好北京城市\t", Clipboard);
+            string saved = File.ReadAllText(AppData("translate_keys.json"));
+            Assert.Contains("bdKey7Qm2xLp9", saved);
+            Assert.Contains("ydSecret3Hn8Wq", saved);
         }
 
         [Fact]

@@ -1,6 +1,7 @@
 // Stand-in for Excel itself and its interop assembly (Microsoft.Office.Interop.Excel and
 // Microsoft.Office.Core), which no registry serves here: an in-memory workbook holding only
 // the members the add-in calls. Geometry: every column is 48 pt wide, every row 15 pt high.
+// A cell may hold a formula, which is kept but not calculated.
 // ExportAsFixedFormat stands in for Excel's renderer: it writes a small PDF listing the text.
 using System;
 using System.Collections;
@@ -105,6 +106,7 @@ namespace Microsoft.Office.Interop.Excel
     {
         internal const double ColumnWidth = 48, RowHeight = 15;
         private readonly Dictionary<long, object> _cells = new Dictionary<long, object>();
+        private readonly Dictionary<long, string> _formulas = new Dictionary<long, string>();
 
         internal Worksheet(Workbook parent, string name)
         {
@@ -150,7 +152,17 @@ namespace Microsoft.Office.Interop.Excel
             if (value is int || value is float || value is long || value is decimal || value is short) value = Convert.ToDouble(value);
             if (value == null || (value is string s && s.Length == 0)) _cells.Remove(key);
             else _cells[key] = value;
+            _formulas.Remove(key);
         }
+
+        /// <summary>The formula of a cell, or null; a value written to the cell replaces it.</summary>
+        internal string GetFormula(int row, int col)
+        {
+            string f;
+            return _formulas.TryGetValue(((long)row << 16) | (uint)col, out f) ? f : null;
+        }
+
+        internal void SetFormula(int row, int col, string formula) { _formulas[((long)row << 16) | (uint)col] = formula; }
 
         internal List<string> TextLines()
         {
@@ -249,6 +261,14 @@ namespace Microsoft.Office.Interop.Excel
             }
         }
 
+        /// <summary>The top-left cell's formula. Nothing is calculated: Value2 keeps the value last written.</summary>
+        public object Formula
+        {
+            get { return Worksheet.GetFormula(Row, Column) ?? Value2; }
+            set { Worksheet.SetFormula(Row, Column, Convert.ToString(value)); }
+        }
+        public object HasFormula { get { return Worksheet.GetFormula(Row, Column) != null; } }
+
         public double Left { get { return (Column - 1) * Worksheet.ColumnWidth; } }
         public double Top { get { return (Row - 1) * Worksheet.RowHeight; } }
         public double Width { get { return ColumnCount * Worksheet.ColumnWidth; } }
@@ -257,12 +277,13 @@ namespace Microsoft.Office.Interop.Excel
         public RangeIndexer Offset { get { return new RangeIndexer((r, c) => new Range(Worksheet, Row + r, Column + c, RowCount, ColumnCount)); } }
         public RangeIndexer Resize { get { return new RangeIndexer((r, c) => new Range(Worksheet, Row, Column, r, c)); } }
 
-        /// <summary>xlCellTypeVisible: the rows not hidden, one area per unbroken run; throws when none is left.</summary>
+        /// <summary>xlCellTypeVisible: the rows not hidden, one area per unbroken run; throws when none is left.
+        /// As in Excel, a single cell stands for the sheet's used range.</summary>
         public Range SpecialCells(XlCellType Type, object Value = null)
         {
             if (Type != XlCellType.xlCellTypeVisible) throw new NotSupportedException(Type.ToString());
             var areas = new List<Range>();
-            foreach (var area in _areas ?? new List<Range> { this })
+            foreach (var area in _areas ?? new List<Range> { Count == 1 ? Worksheet.UsedRange : this })
             {
                 int start = -1;
                 for (int r = area.Row; r <= area.Row + area.RowCount; r++)

@@ -87,8 +87,9 @@ namespace NorleRix.ExcelIntegration
             try
             {
                 // Rows hidden by filtering are left out; SpecialCells throws when nothing is
-                // visible.
-                visibleRange = range.SpecialCells(XlCellType.xlCellTypeVisible);
+                // visible. A single cell is taken as it is, because Excel applies SpecialCells on
+                // one cell to the whole used range.
+                visibleRange = range.Cells.Count == 1 ? range : range.SpecialCells(XlCellType.xlCellTypeVisible);
             }
             catch
             {

@@ -152,8 +152,9 @@ namespace NorleRix.Features
             try
             {
                 // SpecialCells throws when no visible cells remain, which is reported as no
-                // visible data.
-                visibleRange = range.SpecialCells(Microsoft.Office.Interop.Excel.XlCellType.xlCellTypeVisible);
+                // visible data. A single cell is taken as it is, because Excel applies
+                // SpecialCells on one cell to the whole used range.
+                visibleRange = range.Cells.Count == 1 ? range : range.SpecialCells(Microsoft.Office.Interop.Excel.XlCellType.xlCellTypeVisible);
             }
             catch
             {
@@ -181,7 +182,8 @@ namespace NorleRix.Features
                         {
                             var cell = (ExcelRange)area.Cells[r, c];
                             var cellVal = cell.Value2;
-                            if (cellVal == null) continue;
+                            // Formula cells are left alone, so the sheet keeps its formulas.
+                            if (cellVal == null || (bool)cell.HasFormula) continue;
 
                             string str = cellVal.ToString();
                             // All whitespace is removed before parsing, e.g. " 1 234 " is parsed
@@ -190,11 +192,11 @@ namespace NorleRix.Features
 
                             double num;
                             // TryParse uses the current culture's decimal and thousands
-                            // separators. A cell already holding a number parses again, is
-                            // rewritten, and is counted as converted.
+                            // separators. A cell already holding a number parses again, keeps
+                            // its own value, and is counted as converted.
                             if (double.TryParse(cleaned, out num))
                             {
-                                cell.Value2 = num;
+                                cell.Value2 = cellVal is double ? cellVal : num;
                                 convertedCount++;
                             }
                             else

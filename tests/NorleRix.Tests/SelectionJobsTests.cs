@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using NorleRix.Core;
 using NorleRix.Features;
+using Microsoft.Office.Interop.Excel;
 using Xunit;
 using static NorleRix.Tests.Host;
 
@@ -77,6 +78,9 @@ namespace NorleRix.Tests
             var seen = Run(TableCalcActions.ExtractUniqueValues);
             Assert.Equal("A\na\n3", Clipboard);
             Assert.Contains("共 3 个唯一值", seen[0]);
+            Select(ws, 1, 1, 1, 1);
+            Run(TableCalcActions.ExtractUniqueValues);
+            Assert.Equal("A", Clipboard);
         }
 
         [Fact]
@@ -105,13 +109,20 @@ namespace NorleRix.Tests
         [Fact]
         public void ConvertToNumber_RewritesVisibleTextCountsSkipped()
         {
-            var ws = Sheet(Row("1 234", " 5.5\u3000"), Row("8", "x"), Row("abc", 7.0));
+            var ws = Sheet(Row("1 234", " 5.5\u3000"), Row("8", "x"), Row("abc", 0.1 + 0.2), Row(7.0));
+            ((Range)ws.Cells[4, 1]).Formula = "=3+4";
             ws.HiddenRows.Add(2);
-            Select(ws, 1, 1, 3, 2);
+            Select(ws, 1, 1, 4, 2);
             var seen = Run(WhitespaceActions.ConvertToNumber);
-            Assert.Equal(new object[] { 1234.0, 5.5, "8", "x", "abc", 7.0 }, new[] { ws.Cells[1, 1], ws.Cells[1, 2], ws.Cells[2, 1], ws.Cells[2, 2], ws.Cells[3, 1], ws.Cells[3, 2] }.Select(c => ((Microsoft.Office.Interop.Excel.Range)c).Value2));
+            Assert.Equal(new object[] { 1234.0, 5.5, "8", "x", "abc", 0.1 + 0.2, 7.0 }, new[] { ws.Cells[1, 1], ws.Cells[1, 2], ws.Cells[2, 1], ws.Cells[2, 2], ws.Cells[3, 1], ws.Cells[3, 2], ws.Cells[4, 1] }.Select(c => ((Range)c).Value2));
+            Assert.True((bool)((Range)ws.Cells[4, 1]).HasFormula);
             Assert.Contains("共 3 个单元格已转换", seen[0]);
             Assert.Contains("1 个非数字内容已跳过", seen[0]);
+            // One selected cell converts that cell alone.
+            ws.Cells[1, 1] = "42 ";
+            Select(ws, 3, 1, 1, 1);
+            Run(WhitespaceActions.ConvertToNumber);
+            Assert.Equal("42 ", ((Range)ws.Cells[1, 1]).Value2);
         }
 
         [Fact]

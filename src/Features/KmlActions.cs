@@ -32,9 +32,9 @@ namespace NorleRix.Features
             int lngIdx = mapping.ContainsKey("lng") ? mapping["lng"] : 0;
             int latIdx = mapping.ContainsKey("lat") ? mapping["lat"] : 1;
 
-            // With no name column recognised, three or more columns, and lng/lat at indices 0 and
-            // 1, the layout is read as name, lng, lat.
-            if (nameIdx < 0 && cols >= 3 && lngIdx == 0 && latIdx == 1) { lngIdx = 1; latIdx = 2; nameIdx = 0; }
+            // With no name, lng or lat column recognised and three or more columns, the layout is
+            // read as name, lng, lat.
+            if (nameIdx < 0 && cols >= 3 && !mapping.ContainsKey("lng") && !mapping.ContainsKey("lat")) { lngIdx = 1; latIdx = 2; nameIdx = 0; }
 
             int startRow = HasHeader(mapping) ? 1 : 0;
             var points = new List<(string, double, double)>();

@@ -46,6 +46,8 @@ namespace NorleRix.Tests
             var pms = Written(() => KmlActions.GoogleOpenKML());
             Assert.Equal(new[] { "A&B", "D" }, pms.Select(p => (string)p.Element(K + "name")));
             Assert.Equal("116.2000000,39.2000000,0", pms[1].Descendants(K + "coordinates").Single().Value);
+            Select(Sheet(Row("经度", "纬度", "方位角"), Row(116.4, 39.9, 30.0)), 1, 1, 2, 3);
+            Assert.Equal("116.4000000,39.9000000,0", Written(() => KmlActions.GoogleOpenKML()).Single().Descendants(K + "coordinates").Single().Value);
         }
 
         [Fact]

@@ -75,16 +75,17 @@ namespace NorleRix.Features
         }
 
         /// <summary>
-        /// Write errors are swallowed.
+        /// Write errors are swallowed and give false, so the caller does not report a save.
         /// </summary>
-        private static void SaveSettings(QgisSettings s)
+        private static bool SaveSettings(QgisSettings s)
         {
             string path = GetSettingsPath();
             try
             {
                 System.IO.File.WriteAllText(path, SerializeSettings(s));
+                return true;
             }
-            catch { }
+            catch { return false; }
         }
 
         /// <summary>
@@ -226,7 +227,7 @@ namespace NorleRix.Features
                 if (ex.Status == WebExceptionStatus.Timeout)
                     throw new TimeoutException("连接超时，请确认 QGIS 已启动且插件已加载");
                 if (ex.Response is HttpWebResponse errResp)
-                    throw new Exception($"HTTP {(int)errResp.StatusCode}: {errResp.StatusDescription}");
+                    using (errResp) throw new Exception($"HTTP {(int)errResp.StatusCode}: {errResp.StatusDescription}");
                 throw new Exception($"连接失败: {ex.Message}");
             }
         }
@@ -344,7 +345,7 @@ namespace NorleRix.Features
                 {
                     try
                     {
-                        string url = $"http://{QGIS_DEFAULT_HOST}/goto?lng={lng}&lat={lat}&marker=1&label={Uri.EscapeDataString(name)}";
+                        string url = FormattableString.Invariant($"http://{QGIS_DEFAULT_HOST}/goto?lng={lng}&lat={lat}&marker=1&label={Uri.EscapeDataString(name)}");
                         if (!string.IsNullOrEmpty(settings.SvgPath))
                             url += $"&svg_path={Uri.EscapeDataString(settings.SvgPath)}";
                         // The response body is ignored. Any exception counts the point as failed
@@ -402,11 +403,13 @@ namespace NorleRix.Features
             try
             {
                 var settings = LoadSettings();
-                var form = new QgisSettingsForm(settings);
-                if (form.ShowDialog() == DialogResult.OK)
+                using (var form = new QgisSettingsForm(settings))
                 {
-                    SaveSettings(form.Settings);
-                    MessageBox.Show("设置已保存！", "TableGIS", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    if (form.ShowDialog() == DialogResult.OK)
+                    {
+                        if (!SaveSettings(form.Settings)) { MessageBox.Show("设置保存失败！", "TableGIS 错误", MessageBoxButtons.OK, MessageBoxIcon.Error); return; }
+                        MessageBox.Show("设置已保存！", "TableGIS", MessageBoxButtons.OK, MessageBoxIcon.Information);
+                    }
                 }
             }
             catch (Exception ex)

@@ -17,12 +17,17 @@ namespace NorleRix.Tests
             Directory.CreateDirectory(AppData());
             File.WriteAllText(Settings, "{\"SvgPath\":\"\",\"AutoClear\":true}");
             Select(Sheet(Row("站名", "纬度", "经度"), Row("A", 39.9, 116.4), Row("B", "39,9x", 116.0), Row(null, 31.2, 121.5)), 1, 1, 4, 3);
+            var culture = System.Threading.Thread.CurrentThread.CurrentCulture;
             using (var s = StartServices(19871))
+            try
             {
+                // A comma-decimal locale still sends points in the query.
+                System.Threading.Thread.CurrentThread.CurrentCulture = new System.Globalization.CultureInfo("de-DE");
                 Assert.Contains("成功: 2 个", Run(QgisActions.QgisPointFromSelection).Last());
                 Assert.Equal(new[] { "GET /clear_markers -> 200", "marker lng=116.4 lat=39.9 label=A", "marker lng=121.5 lat=31.2 label=点 3" },
                     s.Output.Where(l => l.StartsWith("marker") || l.Contains("clear")));
             }
+            finally { System.Threading.Thread.CurrentThread.CurrentCulture = culture; }
         }
 
         [Fact]

@@ -83,7 +83,9 @@ namespace NorleRix.Features
             Controls.Add(btnNone);
             Controls.Add(_btnExport);
 
-            CancelButton = _btnExport;
+            // Escape closes the dialog as cancelled, so nothing is exported.
+            KeyPreview = true;
+            KeyDown += (_s, e) => { if (e.KeyCode == Keys.Escape) DialogResult = DialogResult.Cancel; };
             // With no sheets there is nothing to preview, and the box stays empty.
             if (names.Count > 0) ShowPreview();
         }

@@ -43,8 +43,9 @@ namespace NorleRix.Features
         }
 
         /// <summary>
-        /// A missing file, unreadable JSON or a literal null all come back as an empty map, so
-        /// callers never get null.
+        /// A missing file, unreadable JSON or a literal null all come back as an empty map. A file
+        /// that exists but cannot be read now (locked, access denied) gives null, so that no run
+        /// overwrites it with only its own entries.
         /// </summary>
         private static Dictionary<string, string> MapLoad(string key)
         {
@@ -59,6 +60,8 @@ namespace NorleRix.Features
                     return d ?? new Dictionary<string, string>();
                 }
             }
+            catch (IOException) { return null; }
+            catch (UnauthorizedAccessException) { return null; }
             catch { }
             return new Dictionary<string, string>();
         }
@@ -155,6 +158,7 @@ namespace NorleRix.Features
             if (vals == null && sel.Value2 != null) vals = SingleTo2D(sel.Value2);
 
             Dictionary<string, string> map = MapLoad(mapKey);
+            if (map == null) { Msg("已保存的内容映射暂时无法读取（文件可能被占用），请稍后再试。"); return; }
             int made = 0, skipped = 0;
             // One temp file is overwritten for every row and deleted after the loop.
             string tmp = Path.Combine(Path.GetTempPath(), tag + ".png");
@@ -279,7 +283,7 @@ namespace NorleRix.Features
             // cells, exceeds int range.
             if ((long)sel.Rows.Count * sel.Columns.Count > 500) { Msg("一次最多识别 500 个格子，请分批处理。"); return; }
             Worksheet sheet = sel.Worksheet;
-            Dictionary<string, string> map = MapLoad(mapKey);
+            Dictionary<string, string> map = MapLoad(mapKey) ?? new Dictionary<string, string>();
             Dictionary<string, string> cellToShape = new Dictionary<string, string>();
             foreach (Shape sh in sheet.Shapes)
             {

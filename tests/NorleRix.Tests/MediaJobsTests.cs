@@ -45,6 +45,14 @@ namespace NorleRix.Tests
             using (var bmp = new Bitmap(new MemoryStream(s.Picture))) return new ZXing.BarcodeReader().Decode(bmp).Text;
         }
 
+        /// <summary>Presses Escape as the message loop hands a key on: PreProcessMessage first, then the window procedure.</summary>
+        static void Escape(Form f)
+        {
+            Control c = f.ActiveControl ?? f;
+            var m = Message.Create(c.Handle, 0x100, (IntPtr)Keys.Escape, IntPtr.Zero);
+            if (!c.PreProcessMessage(ref m)) typeof(Control).GetMethod("WndProc", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance).Invoke(c, new object[] { m });
+        }
+
         static float[] Box(Shape s) { return new[] { s.Left, s.Top, s.Width, s.Height }; }
 
         [Fact]
@@ -62,6 +70,12 @@ namespace NorleRix.Tests
             Select(ws, 1, 2, 3, 1);
             Run(MediaActions.QrRead);
             Assert.Equal(new object[] { "二维码内容", "你好，世界", null, "abc" }, Enumerable.Range(1, 4).Select(r => ((Range)ws.Cells[r, 3]).Value2));
+
+            // A map file that cannot be read now is not overwritten by a run that knows only its own codes.
+            Select(ws, 3, 1, 1, 1);
+            using (new FileStream(AppData("tablegis_qr_map.json"), FileMode.Open, FileAccess.Read, FileShare.Write))
+                Assert.Contains(Run(MediaActions.QrGenerate), s => s.Contains("无法读取"));
+            Assert.Contains("tg_qr_1_2", File.ReadAllText(AppData("tablegis_qr_map.json")));
         }
 
         [Fact]
@@ -162,6 +176,7 @@ namespace NorleRix.Tests
 
             RunFilling(PdfExportActions.ExportPdf, f => { foreach (var cb in AllControls(f).OfType<CheckBox>()) if (cb.Text == "S3") cb.Checked = false; });
             Assert.Equal(new[] { "Book1.pdf", "S1.pdf", "S_2.pdf" }, Directory.GetFiles(wb.Path).Select(Path.GetFileName).OrderBy(n => n, StringComparer.Ordinal));
+            Assert.DoesNotContain(RunFilling(PdfExportActions.ExportPdf, f => { if (f is ExportPdfForm) Escape(f); }), s => s.Contains("覆盖") || s.Contains("已导出"));
 
             ExcelDnaUtil.Application = new Microsoft.Office.Interop.Excel.Application(new Workbook("Book2.xlsx", ""));
             Assert.Contains(Run(PdfExportActions.ExportPdf), s => s.Contains("还没有保存过"));

@@ -25,6 +25,8 @@ namespace NorleRix.Core
             double tmpMin = (absVal - degree) * 60;
             int minute = (int)Math.Floor(tmpMin);
             double second = (tmpMin - minute) * 60;
+            // Seconds that round up to 60.00, e.g. from 30.4, carry into the minutes.
+            if (Math.Round(second, 2) >= 60) { second = 0; if (++minute == 60) { minute = 0; degree++; } }
             // 秒保留两位小数
             return $"{sign}{degree}°{minute}'{second:F2}\"";
         }

@@ -61,10 +61,8 @@ namespace NorleRix.Features
                     try
                     {
                         cells[c] = converter(cell);
-                        // This counts every non-empty cell whose converter call returned,
-                        // including cells the converter itself marked as format errors. Only
-                        // thrown exceptions are left out.
-                        ok++;
+                        // Cells the converter marked as format errors are not counted.
+                        if (cells[c] != "格式错误") ok++;
                     }
                     catch
                     {

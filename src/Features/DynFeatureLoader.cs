@@ -439,7 +439,7 @@ namespace NorleRix.Features {
                 File.WriteAllText(Path.Combine(dir, "manifest.json"), mtext);
                 lock (_lock) { if (_installed == null) LoadReg(); Item it; _installed.TryGetValue(id, out it); if (it == null) { it = new Item(); _installed[id] = it; }
                     it.Id = id; it.Ver = ver; it.Name = Str(e, "name"); it.Cat = Str(e, "cat"); it.Desc = Str(e, "desc");
-                    it.Updated = Str(e, "updated"); it.TypeName = tname0; it.License = IsTrue(e, "license") ? "true" : "false"; SaveReg(); }
+                    it.Updated = Str(e, "updated"); it.TypeName = tname0; it.License = IsTrue(e, "license") ? "true" : "false"; it.ExeHost = null; it.ExePage = null; SaveReg(); }
                 GcVersions(id);
                 return Ok();
             } catch (Exception e) { return Fail("安装失败：" + e.Message); }

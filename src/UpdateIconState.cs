@@ -67,8 +67,9 @@ namespace NorleRix
                 var content = new StringContent("platform=" + platform, Encoding.UTF8, "application/x-www-form-urlencoded");
                 // Blocks the calling thread, for up to the 8-second client timeout.
                 var resp = GetClient().PostAsync(url, content).Result;
-                var json = resp.Content.ReadAsStringAsync().Result;
-                Log($"[UpdateIconState] response OK ({json.Length} chars) preview={json.Substring(0, Math.Min(150, json.Length))}");
+                // An error status leaves nothing to parse, so it ends as ServerBuild=0 below.
+                var json = resp.IsSuccessStatusCode ? resp.Content.ReadAsStringAsync().Result : "";
+                Log($"[UpdateIconState] response {resp.StatusCode} ({json.Length} chars) preview={json.Substring(0, Math.Min(150, json.Length))}");
 
                 // platforms.X 里的 build
                 int serverBuild = ExtractPlatformBuild(json, platform);

@@ -172,8 +172,11 @@ namespace NorleRix.Market
             }
             string txt = _catList.Items[e.Index].ToString();
             var r = new Rectangle(e.Bounds.X + 12, e.Bounds.Y, e.Bounds.Width - 16, e.Bounds.Height);
-            TextRenderer.DrawText(g, txt, new Font(Font, sel ? FontStyle.Bold : FontStyle.Regular), r,
-                sel ? ColPri : ColInk2, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+            using (var f = new Font(Font, sel ? FontStyle.Bold : FontStyle.Regular))
+            {
+                TextRenderer.DrawText(g, txt, f, r,
+                    sel ? ColPri : ColInk2, TextFormatFlags.EndEllipsis | TextFormatFlags.VerticalCenter);
+            }
         }
 
         /// <summary>

@@ -1506,7 +1506,7 @@ namespace NorleRix
             // then used and the fallback is recorded.
             if (web != null)
             {
-                web.ShowDialog();
+                using (web) web.ShowDialog();
                 return;
             }
             NorleRix.License.TelemetryReporter.ReportEvent("market_webview_fallback");

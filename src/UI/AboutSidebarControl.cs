@@ -185,8 +185,8 @@ namespace NorleRix.UI
                     Invoke(new WinForms.MethodInvoker(() =>
                     {
                         using (var ms = new System.IO.MemoryStream(imgData))
+                        using (var img = System.Drawing.Image.FromStream(ms))
                         {
-                            var img = System.Drawing.Image.FromStream(ms);
                             // Image.FromStream needs its stream to stay open for the image's
                             // lifetime. Copying into a new Bitmap lets the MemoryStream be
                             // disposed at the end of the using block.

@@ -271,7 +271,7 @@ namespace NorleRix.UI
             {
                 // SuppressKeyPress keeps the Return from inserting a newline into the multiline
                 // box before sending.
-                if (e.Control && e.KeyCode == WinForms.Keys.Return) { e.SuppressKeyPress = true; BtnSend_Click(s, e); }
+                if (e.Control && e.KeyCode == WinForms.Keys.Return) { e.SuppressKeyPress = true; if (btnSend.Enabled) BtnSend_Click(s, e); }
             };
 
             // picQr is not listed here because it was already added above.

@@ -372,7 +372,7 @@ namespace NorleRix.Market
         /// <summary>异步安装进度回推（WinForms 线程 BeginInvoke 后台线程的 DownloadData 进度）。</summary>
         private Action<long, long> MakeHostProgress(string id, int seq, JavaScriptSerializer ser)
         {
-            int last = 0;
+            int last = Environment.TickCount - 400;
             return (got, total) =>
             {
                 int now = Environment.TickCount;

@@ -601,7 +601,7 @@ namespace NorleRix.Features {
             } catch { return null; }
         }
 
-        public static Action<long, long> HostProgress;   // 宿主包下载进度钩子（done, total）
+        [ThreadStatic] public static Action<long, long> HostProgress;   // 宿主包下载进度钩子（done, total），每个安装线程各自一份
 
         private static string HttpGetText(string url) { var b = HttpGetBytes(url); return b == null ? null : new UTF8Encoding(false).GetString(b); }
         /// <summary>

@@ -452,9 +452,9 @@ namespace NorleRix.Market
                             string name = ri.Name ?? id; long bytes = ri.Size;
                             Log("add 异步安装开始 " + id + " size=" + bytes);
                             // 异步：下载放后台线程（进度 Invoke 回 WinForms 线程推对话框），安装完成回 WinForms 线程再推结果
-                            DynFeatureLoader.HostProgress = MakeHostProgress(idCopy, seqCopy, ser);
                             Task.Run(() =>
                             {
+                                DynFeatureLoader.HostProgress = MakeHostProgress(idCopy, seqCopy, ser);
                                 var r = DynFeatureLoader.Install(idCopy);
                                 bool iok = r != null && r.ContainsKey("ok") && r["ok"] is bool ob && ob;
                                 string imsg = r != null && r.ContainsKey("msg") ? (r["msg"] ?? "").ToString() : "";

@@ -632,6 +632,7 @@ namespace NorleRix.Market
             // last, after the host is disposed.
             _host?.Dispose();
             _host = null;
+            DynFeatureLoader.IndexRefreshed = null;
             _onClosed?.Invoke();
         }
 

@@ -372,7 +372,7 @@ namespace NorleRix.Market
         /// <summary>异步安装进度回推（WinForms 线程 BeginInvoke 后台线程的 DownloadData 进度）。</summary>
         private Action<long, long> MakeHostProgress(string id, int seq, JavaScriptSerializer ser)
         {
-            int last = 0;
+            int last = Environment.TickCount - 400;
             return (got, total) =>
             {
                 int now = Environment.TickCount;
@@ -452,9 +452,9 @@ namespace NorleRix.Market
                             string name = ri.Name ?? id; long bytes = ri.Size;
                             Log("add 异步安装开始 " + id + " size=" + bytes);
                             // 异步：下载放后台线程（进度 Invoke 回 WinForms 线程推对话框），安装完成回 WinForms 线程再推结果
-                            DynFeatureLoader.HostProgress = MakeHostProgress(idCopy, seqCopy, ser);
                             Task.Run(() =>
                             {
+                                DynFeatureLoader.HostProgress = MakeHostProgress(idCopy, seqCopy, ser);
                                 var r = DynFeatureLoader.Install(idCopy);
                                 bool iok = r != null && r.ContainsKey("ok") && r["ok"] is bool ob && ob;
                                 string imsg = r != null && r.ContainsKey("msg") ? (r["msg"] ?? "").ToString() : "";
@@ -632,6 +632,7 @@ namespace NorleRix.Market
             // last, after the host is disposed.
             _host?.Dispose();
             _host = null;
+            DynFeatureLoader.IndexRefreshed = null;
             _onClosed?.Invoke();
         }
 

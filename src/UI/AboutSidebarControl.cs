@@ -185,8 +185,8 @@ namespace NorleRix.UI
                     Invoke(new WinForms.MethodInvoker(() =>
                     {
                         using (var ms = new System.IO.MemoryStream(imgData))
+                        using (var img = System.Drawing.Image.FromStream(ms))
                         {
-                            var img = System.Drawing.Image.FromStream(ms);
                             // Image.FromStream needs its stream to stay open for the image's
                             // lifetime. Copying into a new Bitmap lets the MemoryStream be
                             // disposed at the end of the using block.
@@ -271,7 +271,7 @@ namespace NorleRix.UI
             {
                 // SuppressKeyPress keeps the Return from inserting a newline into the multiline
                 // box before sending.
-                if (e.Control && e.KeyCode == WinForms.Keys.Return) { e.SuppressKeyPress = true; BtnSend_Click(s, e); }
+                if (e.Control && e.KeyCode == WinForms.Keys.Return) { e.SuppressKeyPress = true; if (btnSend.Enabled) BtnSend_Click(s, e); }
             };
 
             // picQr is not listed here because it was already added above.

@@ -13,7 +13,7 @@ namespace NorleRix
         {
             // DPI is read from a desktop-wide graphics context, because no control of this form
             // exists yet to measure from.
-            using (var g = Graphics.FromHwnd(IntRef.ZeroSafe()))
+            using (var g = Graphics.FromHwnd(IntPtr.Zero))
             {
                 _dpiScale = g.DpiX / 96f; // 1.0 / 1.25 / 1.5
             }
@@ -441,15 +441,6 @@ namespace NorleRix
                 btnClose.Enabled = true;
                 btnRenew.Text = originalText;
             }
-        }
-    }
-
-    internal static class IntRef
-    {
-        public static IntPtr ZeroSafe()
-        {
-            try { return IntPtr.Zero; }
-            catch { return System.Diagnostics.Process.GetCurrentProcess().MainWindowHandle; }
         }
     }
 }

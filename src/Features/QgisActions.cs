@@ -207,7 +207,7 @@ namespace NorleRix.Features
         }
 
         // ==================== QGIS HTTP 通信 ====================
-        private static string HttpGet(string url, int timeoutMs = 5000)
+        private static string HttpGet(string url, int timeoutMs = HTTP_TIMEOUT_MS)
         {
             try
             {
@@ -440,11 +440,11 @@ namespace NorleRix.Features
                 // 读取 QGIS3.ini
                 List<string> lines = new List<string>();
                 // pluginEnabled becomes true once an entry exists, whether it already read true or
-                // was rewritten. alreadyFalse marks that a line was changed in memory and must be
+                // was rewritten. entryRewritten marks that a line was changed in memory and must be
                 // written.
                 bool foundSection = false;
                 bool pluginEnabled = false;
-                bool alreadyFalse = false;
+                bool entryRewritten = false;
 
                 if (System.IO.File.Exists(iniPath))
                 {
@@ -479,7 +479,7 @@ namespace NorleRix.Features
                                         // 找到了但值不为 true
                                         lines[j] = "tablegis_jump=true";
                                         pluginEnabled = true;
-                                        alreadyFalse = true;
+                                        entryRewritten = true;
                                     }
                                     break;
                                 }
@@ -543,7 +543,7 @@ namespace NorleRix.Features
                         }
                     }
                 }
-                else if (alreadyFalse)
+                else if (entryRewritten)
                 {
                     needWrite = true;
                 }

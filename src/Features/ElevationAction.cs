@@ -61,7 +61,7 @@ namespace NorleRix.Features
                 return;
             }
 
-            var validFlags = new List<int>();
+            var validRows = new List<int>();
             // One slot per selected row, invalid rows included, so the joined text pastes back
             // aligned with the selection. Slots never written stay null and join as empty lines.
             var outputLines = new string[rows];
@@ -76,10 +76,10 @@ namespace NorleRix.Features
                 if (TryParseDouble(data[i, 0], out lon) && TryParseDouble(data[i, 1], out lat)
                     && lon >= -180 && lon <= 180 && lat >= -90 && lat <= 90)
                 {
-                    // validFlags maps the k-th sent coordinate back to its sheet row. With rows 0
+                    // validRows maps the k-th sent coordinate back to its sheet row. With rows 0
                     // and 2 valid it holds [0, 2], so the second returned value lands in
                     // outputLines[2].
-                    validFlags.Add(i);
+                    validRows.Add(i);
                     lons.Add(lon);
                     lats.Add(lat);
                 }
@@ -89,16 +89,16 @@ namespace NorleRix.Features
                 }
             }
 
-            if (validFlags.Count == 0)
+            if (validRows.Count == 0)
             {
                 MessageBox.Show("选中的数据中没有有效的经纬度坐标。\n请确保第一列为经度（-180~180），第二列为纬度（-90~90）。", "TableGIS");
                 return;
             }
 
-            if (validFlags.Count > 5)
+            if (validRows.Count > 5)
             {
                 MessageBox.Show(
-                    $"由于接口限制，每秒仅请求一个坐标，正在进行中请稍后...\n共计{validFlags.Count}个坐标需要查询，后台进行中...稍后会弹窗提醒。",
+                    $"由于接口限制，每秒仅请求一个坐标，正在进行中请稍后...\n共计{validRows.Count}个坐标需要查询，后台进行中...稍后会弹窗提醒。",
                     "TableGIS");
             }
 
@@ -108,9 +108,9 @@ namespace NorleRix.Features
             var task = Task.Run(() =>
             {
                 int batches = 0;
-                for (int i = 0; i < validFlags.Count; i += BATCH_SIZE, batches++)
+                for (int i = 0; i < validRows.Count; i += BATCH_SIZE, batches++)
                 {
-                    int batchEnd = Math.Min(i + BATCH_SIZE, validFlags.Count);
+                    int batchEnd = Math.Min(i + BATCH_SIZE, validRows.Count);
 
                     var latSb = new StringBuilder();
                     var lonSb = new StringBuilder();
@@ -135,20 +135,20 @@ namespace NorleRix.Features
                         {
                             var vals = match.Groups[1].Value.Split(',');
                             // batches * BATCH_SIZE equals i, the batch's first index into
-                            // validFlags. The second bound stops extra values from running past
-                            // validFlags.
-                            for (int v = 0; v < vals.Length && batches * BATCH_SIZE + v < validFlags.Count; v++)
+                            // validRows. The second bound stops extra values from running past
+                            // validRows.
+                            for (int v = 0; v < vals.Length && batches * BATCH_SIZE + v < validRows.Count; v++)
                             {
                                 string val = vals[v].Trim();
                                 double dVal;
                                 if (double.TryParse(val, NumberStyles.Float, CultureInfo.InvariantCulture, out dVal))
                                 {
-                                    outputLines[validFlags[batches * BATCH_SIZE + v]] = val;
+                                    outputLines[validRows[batches * BATCH_SIZE + v]] = val;
                                     successCount++;
                                 }
                                 else
                                 {
-                                    outputLines[validFlags[batches * BATCH_SIZE + v]] = "无数据";
+                                    outputLines[validRows[batches * BATCH_SIZE + v]] = "无数据";
                                     failCount++;
                                 }
                             }
@@ -158,7 +158,7 @@ namespace NorleRix.Features
                             // 无该批次数据，全部标记失败
                             for (int v = 0; v < batchEnd - i; v++)
                             {
-                                outputLines[validFlags[batches * BATCH_SIZE + v]] = "API响应异常";
+                                outputLines[validRows[batches * BATCH_SIZE + v]] = "API响应异常";
                                 failCount++;
                             }
                         }
@@ -168,13 +168,13 @@ namespace NorleRix.Features
                         string errMsg = "查询失败:" + (ex.InnerException != null ? ex.InnerException.Message : ex.Message);
                         for (int v = 0; v < batchEnd - i; v++)
                         {
-                            outputLines[validFlags[batches * BATCH_SIZE + v]] = errMsg;
+                            outputLines[validRows[batches * BATCH_SIZE + v]] = errMsg;
                             failCount++;
                         }
                     }
 
                     // 批间延长 1000ms 避免过度请求
-                    if (batchEnd < validFlags.Count)
+                    if (batchEnd < validRows.Count)
                     {
                         Thread.Sleep(1000);
                     }

@@ -170,14 +170,14 @@ namespace NorleRix.Features {
             // hosts 段：ver/file/sha256 都合格的才收录，不进市场列表
             if (root.ContainsKey("hosts")) {
                 var hd = root["hosts"] as Dictionary<string, object>;
-                if (hd != null) foreach (var kv0 in hd) {
-                    var h = kv0.Value as Dictionary<string, object>; if (h == null) continue;
+                if (hd != null) foreach (var kv in hd) {
+                    var h = kv.Value as Dictionary<string, object>; if (h == null) continue;
                     var v = Str(h, "ver"); var f = Str(h, "file"); var sha = Str(h, "sha256");
                     // A host entry is kept only with a digits-only ver, a plain file name and a
                     // 64-character sha256. Only the length of the sha is checked here, not its
                     // characters.
                     if (string.IsNullOrEmpty(v) || !Regex.IsMatch(v, @"^\d+$") || string.IsNullOrEmpty(f) || !IsValidFileName(f) || string.IsNullOrEmpty(sha) || sha.Length != 64) continue;
-                    hosts[kv0.Key] = h;
+                    hosts[kv.Key] = h;
                 }
             }
             var idx = new Dictionary<string, object>();
@@ -321,13 +321,13 @@ namespace NorleRix.Features {
                 lock (_lock) { if (_hosts == null) _hosts = new Dictionary<string, HostInfo>(); _hosts.TryGetValue(host, out cur); }
                 // Only digits-only folder names count, and they are sorted as numbers, so 10
                 // follows 9. A name too large for an int throws, and the whole GC is skipped.
-                var vodd = Directory.GetDirectories(dir).Select(Path.GetFileName).Where(n => Regex.IsMatch(n ?? "", @"^\d+$")).Select(int.Parse).OrderBy(n => n).ToList();
-                if (vodd.Count <= 2) return;
+                var versions = Directory.GetDirectories(dir).Select(Path.GetFileName).Where(n => Regex.IsMatch(n ?? "", @"^\d+$")).Select(int.Parse).OrderBy(n => n).ToList();
+                if (versions.Count <= 2) return;
                 // Everything but the two highest versions goes, except the current one. With 3, 5,
                 // 8 and 9 present and 3 current, only 5 is deleted.
-                for (int i = 0; i < vodd.Count - 2; i++) {
-                    int cv; if (cur != null && int.TryParse(cur.Ver, out cv) && cv == vodd[i]) continue;
-                    try { Directory.Delete(Path.Combine(dir, vodd[i].ToString()), true); Log("宿主 GC " + host + " v" + vodd[i]); } catch { }
+                for (int i = 0; i < versions.Count - 2; i++) {
+                    int cv; if (cur != null && int.TryParse(cur.Ver, out cv) && cv == versions[i]) continue;
+                    try { Directory.Delete(Path.Combine(dir, versions[i].ToString()), true); Log("宿主 GC " + host + " v" + versions[i]); } catch { }
                 }
             } catch { }
         }
@@ -340,7 +340,7 @@ namespace NorleRix.Features {
             var nm = Str(e, "name") ?? id;
             Item it; lock (_lock) { if (_installed == null) LoadReg(); _installed.TryGetValue(id, out it); }
             // The size comes only from the host section, so a new DLL feature reports 0.
-            if (it == null) { long sz = 0; var ex = e.ContainsKey("exe") ? e["exe"] as Dictionary<string, object> : null; var host = ex != null ? Str(ex, "host") : null;
+            if (it == null) { long sz = 0; var exeSection = e.ContainsKey("exe") ? e["exe"] as Dictionary<string, object> : null; var host = exeSection != null ? Str(exeSection, "host") : null;
                 if (!string.IsNullOrEmpty(host)) { Dictionary<string, object> hi = null; lock (_lock) { if (_hostsIndex != null) _hostsIndex.TryGetValue(host, out hi); } if (hi != null) { long s; long.TryParse(Str(hi, "size") ?? "0", out s); sz = s; } }
                 return new NeedInfo { Need = true, Name = nm, Size = sz, Reason = "new" }; }
             // exe 段：宿主包变了也算要更新（本机缺段/ver 不符才下）
@@ -384,36 +384,36 @@ namespace NorleRix.Features {
                 var e = IndexEntry(id); if (e == null) return Fail("功能清单不可用（网络不通？）");
                 if (IsTrue(e, "disabled")) return Fail("该功能已下架");
                 // exe 段：确保宿主包 → 建 <id>\<ver>\ 并下图标 → 落 reg → GC 旧版
-                var exs = e.ContainsKey("exe") ? e["exe"] as Dictionary<string, object> : null;
+                var exeSection = e.ContainsKey("exe") ? e["exe"] as Dictionary<string, object> : null;
                 // When an entry has both an exe and an excel section, the exe path wins.
-                if (exs != null) {
-                    var host = Str(exs, "host"); var page = Str(exs, "page") ?? "";
+                if (exeSection != null) {
+                    var host = Str(exeSection, "host"); var page = Str(exeSection, "page") ?? "";
                     if (string.IsNullOrEmpty(host)) return Fail("功能清单异常（缺宿主）");
-                    var herr = EnsureHost(host); if (herr != null) return Fail(herr);
-                    var ver0 = Str(e, "ver"); var dir0 = Path.Combine(Root, id, ver0); Directory.CreateDirectory(dir0);
-                    var icon0 = HttpGetBytes(Base + id + "/" + ver0 + "/icon.png");
+                    var hostError = EnsureHost(host); if (hostError != null) return Fail(hostError);
+                    var exeVer = Str(e, "ver"); var exeDir = Path.Combine(Root, id, exeVer); Directory.CreateDirectory(exeDir);
+                    var exeIcon = HttpGetBytes(Base + id + "/" + exeVer + "/icon.png");
                     // The icon is optional; if its download fails, the feature is simply installed
                     // without one.
-                    if (icon0 != null && icon0.Length > 0) File.WriteAllBytes(Path.Combine(dir0, "icon.png"), icon0);
+                    if (exeIcon != null && exeIcon.Length > 0) File.WriteAllBytes(Path.Combine(exeDir, "icon.png"), exeIcon);
                     lock (_lock) { if (_installed == null) LoadReg();
                         // The existing Item object is updated in place.
-                        Item it0; _installed.TryGetValue(id, out it0); if (it0 == null) { it0 = new Item(); _installed[id] = it0; }
-                        it0.Id = id; it0.Ver = ver0; it0.Name = Str(e, "name"); it0.Cat = Str(e, "cat"); it0.Desc = Str(e, "desc");
+                        Item it; _installed.TryGetValue(id, out it); if (it == null) { it = new Item(); _installed[id] = it; }
+                        it.Id = id; it.Ver = exeVer; it.Name = Str(e, "name"); it.Cat = Str(e, "cat"); it.Desc = Str(e, "desc");
                         // License is stored as the string "true" or "false", which Run compares
                         // against "true".
-                        it0.Updated = Str(e, "updated"); it0.License = IsTrue(e, "license") ? "true" : "false"; it0.TypeName = ""; it0.ExeHost = host; it0.ExePage = page;
+                        it.Updated = Str(e, "updated"); it.License = IsTrue(e, "license") ? "true" : "false"; it.TypeName = ""; it.ExeHost = host; it.ExePage = page;
                         SaveReg(); }
                     GcVersions(id);
-                    Log("安装成功(exe) " + id + " v" + ver0 + " host=" + host + " page=" + page);
+                    Log("安装成功(exe) " + id + " v" + exeVer + " host=" + host + " page=" + page);
                     return Ok();
                 }
-                var ex = e.ContainsKey("excel") ? e["excel"] as Dictionary<string, object> : null;
-                if (ex == null) return Fail("该功能不支持 Excel 版");
-                var build = LocalBuild(); var mcv0 = ex.ContainsKey("minClient") ? ex["minClient"] : null; int mc0 = 0;
-                if (mcv0 != null && int.TryParse(mcv0.ToString(), out mc0) && build > 0 && build < mc0) return Fail("需要 v" + mc0 + " 以上版本的插件");
-                var kind0 = Str(ex, "kind"); var dll0 = Str(ex, "dll"); var dsha = Str(ex, "dllSha256");
-                var tname0 = Str(ex, "type");
-                if (kind0 != "dll" || !IsValidFileName(dll0) || string.IsNullOrEmpty(tname0)) return Fail("该功能不支持 Excel 版");
+                var excelSection = e.ContainsKey("excel") ? e["excel"] as Dictionary<string, object> : null;
+                if (excelSection == null) return Fail("该功能不支持 Excel 版");
+                var build = LocalBuild(); var minClientValue = excelSection.ContainsKey("minClient") ? excelSection["minClient"] : null; int minClient = 0;
+                if (minClientValue != null && int.TryParse(minClientValue.ToString(), out minClient) && build > 0 && build < minClient) return Fail("需要 v" + minClient + " 以上版本的插件");
+                var kind = Str(excelSection, "kind"); var dll = Str(excelSection, "dll"); var dsha = Str(excelSection, "dllSha256");
+                var typeName = Str(excelSection, "type");
+                if (kind != "dll" || !IsValidFileName(dll) || string.IsNullOrEmpty(typeName)) return Fail("该功能不支持 Excel 版");
                 var ver = Str(e, "ver");
                 var mtext = HttpGetText(Base + id + "/manifest.json");
                 if (string.IsNullOrEmpty(mtext)) return Fail("下载失败，请检查网络后重试");
@@ -424,7 +424,7 @@ namespace NorleRix.Features {
                 // ver and dllSha256 before the DLL is downloaded.
                 if ((man != null ? Str(man, "ver") : null) != ver) return Fail("清单版本不一致，已放弃安装");
                 if ((exm != null ? Str(exm, "dllSha256") : "") != dsha) return Fail("清单校验不一致，已放弃安装");
-                var bytes = HttpGetBytes(Base + id + "/" + ver + "/" + dll0);
+                var bytes = HttpGetBytes(Base + id + "/" + ver + "/" + dll);
                 if (bytes == null || bytes.Length == 0) return Fail("下载失败，请检查网络后重试");
                 var got = Sha256Hex(bytes);
                 // An empty dllSha256 in the list always fails; the comparison is against its
@@ -434,12 +434,12 @@ namespace NorleRix.Features {
                 var dir = Path.Combine(Root, id, ver); Directory.CreateDirectory(dir);
                 // The DLL, icon and manifest are written before the registry entry, so an
                 // interrupted install is never recorded as installed.
-                File.WriteAllBytes(Path.Combine(dir, dll0), bytes);
+                File.WriteAllBytes(Path.Combine(dir, dll), bytes);
                 if (icon != null && icon.Length > 0) File.WriteAllBytes(Path.Combine(dir, "icon.png"), icon);
                 File.WriteAllText(Path.Combine(dir, "manifest.json"), mtext);
                 lock (_lock) { if (_installed == null) LoadReg(); Item it; _installed.TryGetValue(id, out it); if (it == null) { it = new Item(); _installed[id] = it; }
                     it.Id = id; it.Ver = ver; it.Name = Str(e, "name"); it.Cat = Str(e, "cat"); it.Desc = Str(e, "desc");
-                    it.Updated = Str(e, "updated"); it.TypeName = tname0; it.License = IsTrue(e, "license") ? "true" : "false"; it.ExeHost = null; it.ExePage = null; SaveReg(); }
+                    it.Updated = Str(e, "updated"); it.TypeName = typeName; it.License = IsTrue(e, "license") ? "true" : "false"; it.ExeHost = null; it.ExePage = null; SaveReg(); }
                 GcVersions(id);
                 return Ok();
             } catch (Exception e) { return Fail("安装失败：" + e.Message); }
@@ -547,11 +547,11 @@ namespace NorleRix.Features {
                 var dir = Path.Combine(Root, id);
                 string keep = null;
                 lock (_lock) { Item cur; if (_installed != null && _installed.TryGetValue(id, out cur)) keep = cur.Ver; }
-                var vodd = Directory.GetDirectories(dir).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d+$")).Select(d => new { Path = d, Ver = int.Parse(Path.GetFileName(d)) }).OrderBy(x => x.Ver).ToList();
-                if (vodd.Count <= 2) return;
+                var versions = Directory.GetDirectories(dir).Where(d => Regex.IsMatch(Path.GetFileName(d), @"^\d+$")).Select(d => new { Path = d, Ver = int.Parse(Path.GetFileName(d)) }).OrderBy(x => x.Ver).ToList();
+                if (versions.Count <= 2) return;
                 // Same rule as GcHosts. With folders 1, 2, 3 and 4 present and 4 current, folders
                 // 1 and 2 are deleted.
-                foreach (var x in vodd.Take(vodd.Count - 2)) { if (x.Ver.ToString() == keep) continue; TryDeleteDir(x.Path); }
+                foreach (var x in versions.Take(versions.Count - 2)) { if (x.Ver.ToString() == keep) continue; TryDeleteDir(x.Path); }
             } catch { }
         }
 

@@ -197,8 +197,8 @@ namespace NorleRix.Market
                     if (t == id) { tok = t; break; }
                     if (t.StartsWith("g:"))
                     {
-                        var g2 = GroupById(t.Substring(2));
-                        if (g2 != null && g2.Items.Contains(id)) return; // inside group, single move no-op
+                        var g = GroupById(t.Substring(2));
+                        if (g != null && g.Items.Contains(id)) return; // inside group, single move no-op
                     }
                 }
                 if (tok == null) return;
@@ -509,9 +509,9 @@ namespace NorleRix.Market
                 }
                 // A group left with no valid items is dropped, and its token with it.
                 if (items.Count == 0) continue;
-                var g2 = new GroupInfo { Id = g.Id, Name = g.Name ?? "", Items = items };
-                gList.Add(g2);
-                gById[g.Id] = g2;
+                var kept = new GroupInfo { Id = g.Id, Name = g.Name ?? "", Items = items };
+                gList.Add(kept);
+                gById[g.Id] = kept;
             }
 
             // 3. rebuild order: use _order existing elements (g: references existing groups, tokens must be added), append remaining added, dedupe
@@ -544,8 +544,8 @@ namespace NorleRix.Market
 
             // 4. _added aligns to "order-visible flattened"; orphans (in added but group token hidden)
             // must not be counted as occupying a group member slot downstream
-            var added3 = new List<string>();
-            var seen3 = new HashSet<string>();
+            var visibleAdded = new List<string>();
+            var visibleSeen = new HashSet<string>();
             foreach (var t in ordered)
             {
                 if (t.StartsWith("g:"))
@@ -560,10 +560,10 @@ namespace NorleRix.Market
             }
             void Push(string id)
             {
-                if (!known.Contains(id) || seen3.Contains(id)) return;
-                seen3.Add(id); added3.Add(id);
+                if (!known.Contains(id) || visibleSeen.Contains(id)) return;
+                visibleSeen.Add(id); visibleAdded.Add(id);
             }
-            _added = added3;
+            _added = visibleAdded;
             _order = ordered;
             _groups = gList;
         }

@@ -358,13 +358,13 @@ namespace NorleRix.Market
                 object res = HandleCmd(type, args, ser, seq);
 
                 // Success only when "ok" is a real bool true. A string "true" counts as failure.
-                bool st = res is Dictionary<string, object> rd && rd.TryGetValue("ok", out object ov) && ov is bool b && b;
+                bool ok = res is Dictionary<string, object> rd && rd.TryGetValue("ok", out object ov) && ov is bool b && b;
                 string rmsg = res is Dictionary<string, object> rm && rm.TryGetValue("msg", out object rmo) ? Str(rm, "msg") : "";
                 // A null result is sent as {ok:false}.
                 string rjson = ser.Serialize(res ?? new Dictionary<string, object> { { "ok", false } });
-                Log("cmd seq=" + seq + " type=" + type + " -> ok=" + st + (rmsg.Length > 0 ? " msg=" + rmsg : ""));
+                Log("cmd seq=" + seq + " type=" + type + " -> ok=" + ok + (rmsg.Length > 0 ? " msg=" + rmsg : ""));
                 // 动态下载进度由 HandleCmd 已 BeginInvoke 到 WinForms 线程直接回推，这里不再二次推送
-                _host.ExecuteScriptAsync(string.Format("window.__tbRes({0},{1},{2});", seq, st ? "true" : "false", rjson));
+                _host.ExecuteScriptAsync(string.Format("window.__tbRes({0},{1},{2});", seq, ok ? "true" : "false", rjson));
             }
             catch (Exception ex) { Log("cmd seq=" + seq + " type=" + type + " EXC: " + ex); }
         }
@@ -546,10 +546,10 @@ namespace NorleRix.Market
                     {
                         try
                         {
-                            string up = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tablegis_updater.exe");
-                            if (File.Exists(up))
+                            string updater = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "tablegis_updater.exe");
+                            if (File.Exists(updater))
                                 System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo
-                                { FileName = up, Arguments = string.Format("excel {0}", LocalBuild()), UseShellExecute = true });
+                                { FileName = updater, Arguments = string.Format("excel {0}", LocalBuild()), UseShellExecute = true });
                             else MessageBox.Show("未找到 tablegis_updater.exe，请重新安装插件。", "TableGIS 更新", MessageBoxButtons.OK, MessageBoxIcon.Warning);
                         }
                         catch { }
@@ -563,11 +563,11 @@ namespace NorleRix.Market
                     return new Dictionary<string, object> { { "ok", true } };
 
                 case "openUrl":
-                    string su = Str(args, "url");
+                    string url = Str(args, "url");
                     // Only absolute http or https URLs are opened. Anything else is ignored but
                     // still answered ok.
-                    if (!string.IsNullOrEmpty(su)
-                        && Uri.TryCreate(su, UriKind.Absolute, out Uri openUri)
+                    if (!string.IsNullOrEmpty(url)
+                        && Uri.TryCreate(url, UriKind.Absolute, out Uri openUri)
                         && (openUri.Scheme == Uri.UriSchemeHttp || openUri.Scheme == Uri.UriSchemeHttps))
                     {
                         try { System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo { FileName = openUri.AbsoluteUri, UseShellExecute = true }); }
@@ -580,14 +580,14 @@ namespace NorleRix.Market
                         var r = MarketConfig.GroupCreate(Str(args, "target"), Str(args, "source"));
                         // The workbench is invalidated and the state pushed only when MarketConfig
                         // reports a bool true.
-                        bool ok = r.TryGetValue("ok", out object o1) && o1 is bool b1 && b1;
+                        bool ok = r.TryGetValue("ok", out object o) && o is bool b && b;
                         if (ok) { _invalidateWorkbench?.Invoke(); PushState(); }
                         return r;
                     }
                 case "groupAdd":
                     {
                         var r = MarketConfig.GroupAddItem(Str(args, "group"), Str(args, "id"));
-                        bool ok = r.TryGetValue("ok", out object o2) && o2 is bool b2 && b2;
+                        bool ok = r.TryGetValue("ok", out object o) && o is bool b && b;
                         if (ok) { _invalidateWorkbench?.Invoke(); PushState(); }
                         return r;
                     }
@@ -597,14 +597,14 @@ namespace NorleRix.Market
                 case "groupUngroup":
                     {
                         var r = MarketConfig.GroupUngroup(Str(args, "group"));
-                        bool ok = r.TryGetValue("ok", out object o3) && o3 is bool b3 && b3;
+                        bool ok = r.TryGetValue("ok", out object o) && o is bool b && b;
                         if (ok) { _invalidateWorkbench?.Invoke(); PushState(); }
                         return r;
                     }
                 case "groupRemoveItem":
                     {
                         var r = MarketConfig.GroupRemoveItem(Str(args, "group"), Str(args, "id"));
-                        bool ok = r.TryGetValue("ok", out object o4) && o4 is bool b4 && b4;
+                        bool ok = r.TryGetValue("ok", out object o) && o is bool b && b;
                         if (ok) { _invalidateWorkbench?.Invoke(); PushState(); }
                         return r;
                     }

@@ -232,31 +232,31 @@ namespace NorleRix.Market
                     continue;
                 }
                 string status;
-                Color stC;
+                Color statusColor;
                 // Status precedence is formula-only, then built-in, then implemented. Only
                 // implemented items that are neither formula-only nor built-in can be added or
                 // removed.
                 if (MarketCatalog.FormulaOnly.Contains(it.Id))
                 {
                     status = "公式功能";
-                    stC = Color.FromArgb(14, 116, 156);
+                    statusColor = Color.FromArgb(14, 116, 156);
                 }
                 else if (MarketCatalog.Builtin.Contains(it.Id))
                 {
                     status = "已内置";
-                    stC = ColInk3;
+                    statusColor = ColInk3;
                 }
                 else if (MarketCatalog.Implemented.Contains(it.Id))
                 {
                     status = added.Contains(it.Id) ? "已添加" : "可添加";
-                    stC = added.Contains(it.Id) ? ColOk : ColInk;
+                    statusColor = added.Contains(it.Id) ? ColOk : ColInk;
                 }
                 else
                 {
                     status = "即将上线";
-                    stC = ColWarn;
+                    statusColor = ColWarn;
                 }
-                var row = new ListViewItem(it.Name) { Tag = it.Id, ForeColor = stC };
+                var row = new ListViewItem(it.Name) { Tag = it.Id, ForeColor = statusColor };
                 row.SubItems.Add(it.CatLabel);
                 // Long descriptions are cut to 60 characters plus "…": a 75-character text shows
                 // its first 60.
@@ -270,15 +270,15 @@ namespace NorleRix.Market
             // is neither built-in nor implemented counts in no bucket, so the three counts can sum
             // to less than total.
             int total = MarketCatalog.Items.Count;
-            int builtin = 0, implUn = 0, futu = 0;
+            int builtin = 0, addable = 0, upcoming = 0;
             foreach (var it in MarketCatalog.Items)
             {
                 if (MarketCatalog.Builtin.Contains(it.Id)) { builtin++; }
-                else if (MarketCatalog.Implemented.Contains(it.Id)) { implUn++; }
-                else if (!MarketCatalog.FormulaOnly.Contains(it.Id)) { futu++; }
+                else if (MarketCatalog.Implemented.Contains(it.Id)) { addable++; }
+                else if (!MarketCatalog.FormulaOnly.Contains(it.Id)) { upcoming++; }
             }
-            _stat.Text = "共 " + total + " 项 · 已内置 " + builtin + " · 可添加 " + implUn +
-                " · 即将上线 " + futu + " · 工作台已添加 " + added.Count;
+            _stat.Text = "共 " + total + " 项 · 已内置 " + builtin + " · 可添加 " + addable +
+                " · 即将上线 " + upcoming + " · 工作台已添加 " + added.Count;
 
             // Items.Clear dropped the selection, so the button falls back to its disabled state.
             UpdateToggleText();

@@ -507,10 +507,10 @@ namespace NorleRix
             // menuUnitConvert lists the leaf buttons of all five submenus, not the submenu ids.
             // The answer is the same either way, and the leaf list makes it depend directly on the
             // added features.
-            var um = (List<string>)null;
+            var unitButtons = new List<string>();
             foreach (var k in new[] { "menuPowerConvert", "menuBaseConvert", "menuSpeedConvert", "menuCoordConvert", "menuDmsConvert" })
-                foreach (var v in map[k]) (um ?? (um = new List<string>())).Add(v);
-            map["menuUnitConvert"] = um.ToArray();
+                foreach (var v in map[k]) unitButtons.Add(v);
+            map["menuUnitConvert"] = unitButtons.ToArray();
             // grpMkt_<cat> 按市场类别动态生成；定义阶段无这些 id（对齐 WPS）
             var mktByCat = new Dictionary<string, List<string>>();
             foreach (var it in MarketFeatureItems())
@@ -836,9 +836,9 @@ namespace NorleRix
                         string cat;
                         // menuDyn takes the icon of the first item in its bucket that has an icon
                         // path. Without one it uses the embedded logo.
-                        var irs = DynBucketAt(k, out cat);
-                        if (irs != null)
-                            foreach (var it in irs)
+                        var bucket = DynBucketAt(k, out cat);
+                        if (bucket != null)
+                            foreach (var it in bucket)
                             {
                                 if (string.IsNullOrEmpty(it.Id)) continue;
                                 string p = DynFeatureLoader.IconPath(it.Id);
@@ -910,15 +910,15 @@ namespace NorleRix
             if (string.IsNullOrEmpty(id)) return null;
             var bmp = LoadIconPng(id);
             if (bmp != null) return bmp;
-            string fb = null;
-            if (id == "btnGoogleOpen" || id == "btnSectorKML" || id == "btnCoverageCircleKml") fb = "kml_u.png";
+            string fallback = null;
+            if (id == "btnGoogleOpen" || id == "btnSectorKML" || id == "btnCoverageCircleKml") fallback = "kml_u.png";
             else if (id == "btnAoweiPoint" || id == "btnAoweiSector" || id == "btnAoweiCircle"
                   || id == "btnAoweiSettings" || id == "btnAoweiClear" || id == "btnAoweiOmap"
-                  || id == "btnAoweiMap") fb = "aowei_u.png";
-            else if (id == "btnQgisPoint" || id == "btnQgisSettings" || id == "btnQgisClear") fb = "qgis_u.png";
-            else if (id == "menuUnitConvert") fb = "menuBaseConvert.png";
-            if (fb == null) return null;
-            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("NorleRix.Resources.images." + fb))
+                  || id == "btnAoweiMap") fallback = "aowei_u.png";
+            else if (id == "btnQgisPoint" || id == "btnQgisSettings" || id == "btnQgisClear") fallback = "qgis_u.png";
+            else if (id == "menuUnitConvert") fallback = "menuBaseConvert.png";
+            if (fallback == null) return null;
+            using (var s = Assembly.GetExecutingAssembly().GetManifestResourceStream("NorleRix.Resources.images." + fallback))
                 return s != null ? new Bitmap(s) : null;
         }
 
@@ -959,15 +959,15 @@ namespace NorleRix
                 // 动态功能：服务器下发的功能（id 带 dyn_ 前缀）。运行结果上报埋点，失败时提示
                 if (control.Id != null && control.Id.StartsWith("dyn_"))
                 {
-                    string did = control.Id.Substring(4);
-                    var r = DynFeatureLoader.Run(did);
+                    string featureId = control.Id.Substring(4);
+                    var r = DynFeatureLoader.Run(featureId);
                     // Success needs an "ok" key whose value is a boxed bool true. A null result, a
                     // missing key, a non-bool value or false all count as failure. The failure
                     // path reports "dyn_{id}_fail" and shows "msg" if present, or the default text
                     // if not.
-                    bool dok = r != null && r.ContainsKey("ok") && r["ok"] is bool && (bool)r["ok"];
-                    NorleRix.License.TelemetryReporter.ReportEvent(dok ? ("dyn_" + did) : ("dyn_" + did + "_fail"));
-                    if (!dok)
+                    bool ok = r != null && r.ContainsKey("ok") && r["ok"] is bool && (bool)r["ok"];
+                    NorleRix.License.TelemetryReporter.ReportEvent(ok ? ("dyn_" + featureId) : ("dyn_" + featureId + "_fail"));
+                    if (!ok)
                         System.Windows.Forms.MessageBox.Show(
                             r != null && r.ContainsKey("msg") && r["msg"] != null ? r["msg"].ToString() : "功能运行失败",
                             "TableGIS", System.Windows.Forms.MessageBoxButtons.OK,

@@ -91,33 +91,33 @@ namespace NorleRix.Features
                     // tab-separated output.
                     if (cell == null) { cleaned.Add(""); continue; }
                     var str = cell.ToString();
-                    string out_;
+                    string output;
                     switch (mode)
                     {
                         case "trim":
-                            out_ = WsRegexEdge.Replace(str, "");
+                            output = WsRegexEdge.Replace(str, "");
                             break;
                         case "middle":
                             // Keeps the leading and trailing runs and drops everything in between,
                             // e.g. "  a b  " becomes "  ab  ".
-                            var leadMatch = Regex.Match(str, @"^[\s\u3000\u3000\u00a0\u200b\ufeff]*");
-                            var tailMatch = Regex.Match(str, @"[\s\u3000\u3000\u00a0\u200b\ufeff]*$");
+                            var leadMatch = Regex.Match(str, @"^[\s\u3000\u00a0\u200b\ufeff]*");
+                            var tailMatch = Regex.Match(str, @"[\s\u3000\u00a0\u200b\ufeff]*$");
                             var stripped = WsRegexEdge.Replace(str, "");
                             stripped = WsRegexAll.Replace(stripped, "");
                             // A cell made only of whitespace is kept as it is; otherwise the
                             // leading and trailing matches would both cover it and double it.
-                            out_ = leadMatch.Length == str.Length ? str : leadMatch.Value + stripped + tailMatch.Value;
+                            output = leadMatch.Length == str.Length ? str : leadMatch.Value + stripped + tailMatch.Value;
                             break;
                         case "all":
-                            out_ = WsRegexAll.Replace(str, "");
+                            output = WsRegexAll.Replace(str, "");
                             break;
                         default:
-                            out_ = str;
+                            output = str;
                             break;
                     }
                     // Counts cells whose text actually changed, not cells visited.
-                    if (out_ != str) changedCount++;
-                    cleaned.Add(out_);
+                    if (output != str) changedCount++;
+                    cleaned.Add(output);
                 }
                 // Tabs between cells and newlines between rows let a paste back into Excel rebuild
                 // the grid; rows of several areas simply follow one another.

@@ -55,9 +55,9 @@ namespace NorleRix.UI
             this.Font = new Font("Microsoft YaHei", 9.5f);
             this.BackColor = System.Drawing.Color.White;
 
-            int padX = D(20, ref scale);
+            int padX = Scaled(20, scale);
             int innerWidth = dialogWidth - padX * 2;
-            int y = D(18, ref scale);
+            int y = Scaled(18, scale);
 
             label = new Label
             {
@@ -66,14 +66,14 @@ namespace NorleRix.UI
                 AutoSize = true,
                 Font = new Font("Microsoft YaHei", 9.5f)
             };
-            y += D(30, ref scale);
+            y += Scaled(30, scale);
 
             // The spinner clamps input to 10..50000 metres with whole numbers only, so Radius
             // never leaves that range.
             numRadius = new NumericUpDown
             {
                 Location = new System.Drawing.Point(padX, y),
-                Size = new System.Drawing.Size(innerWidth, D(28, ref scale)),
+                Size = new System.Drawing.Size(innerWidth, Scaled(28, scale)),
                 Minimum = 10,
                 Maximum = 50000,
                 Value = 500,
@@ -81,18 +81,18 @@ namespace NorleRix.UI
                 Increment = 100,
                 Font = new Font("Microsoft YaHei", 10f)
             };
-            y += D(40, ref scale);
+            y += Scaled(40, scale);
 
-            var spSep = new Panel
+            var separator = new Panel
             {
                 Location = new System.Drawing.Point(padX, y),
                 Size = new System.Drawing.Size(innerWidth, 1),
                 BackColor = System.Drawing.Color.FromArgb(238, 238, 238)
             };
-            y += D(14, ref scale);
+            y += Scaled(14, scale);
 
-            int halfBtnW = D(90, ref scale), aBtnH = D(36, ref scale), btnGap = D(20, ref scale);
-            int totalBtnW = halfBtnW * 2 + btnGap;
+            int btnW = Scaled(90, scale), btnH = Scaled(36, scale), btnGap = Scaled(20, scale);
+            int totalBtnW = btnW * 2 + btnGap;
             // Centres the button pair. At scale 1 the pair is 90 * 2 + 20 = 200 wide and starts at
             // (320 - 200) / 2 = 60.
             int btnStartX = (dialogWidth - totalBtnW) / 2;
@@ -100,7 +100,7 @@ namespace NorleRix.UI
             {
                 Text = "确  定",
                 Location = new System.Drawing.Point(btnStartX, y),
-                Size = new System.Drawing.Size(halfBtnW, aBtnH),
+                Size = new System.Drawing.Size(btnW, btnH),
                 Font = new Font("Microsoft YaHei", 9.5f, FontStyle.Bold),
                 BackColor = System.Drawing.Color.FromArgb(102, 126, 234),
                 ForeColor = System.Drawing.Color.White,
@@ -119,8 +119,8 @@ namespace NorleRix.UI
             btnCancel = new Button
             {
                 Text = "取  消",
-                Location = new System.Drawing.Point(btnStartX + halfBtnW + btnGap, y),
-                Size = new System.Drawing.Size(halfBtnW, aBtnH),
+                Location = new System.Drawing.Point(btnStartX + btnW + btnGap, y),
+                Size = new System.Drawing.Size(btnW, btnH),
                 Font = new Font("Microsoft YaHei", 9.5f)
             };
             btnCancel.Click += (s, e) =>
@@ -129,7 +129,7 @@ namespace NorleRix.UI
                 Close();
             };
 
-            this.Controls.AddRange(new Control[] { label, numRadius, spSep, btnOK, btnCancel });
+            this.Controls.AddRange(new Control[] { label, numRadius, separator, btnOK, btnCancel });
             this.AcceptButton = btnOK;
             this.CancelButton = btnCancel;
         }
@@ -138,6 +138,6 @@ namespace NorleRix.UI
         /// Scales a base pixel value and truncates toward zero. For example, 20 at 1.5 gives 30 and
         /// 18 at 1.25 gives 22.
         /// </summary>
-        private static int D(int v, ref float scale) => (int)(v * scale);
+        private static int Scaled(int v, float scale) => (int)(v * scale);
     }
 }

@@ -139,14 +139,14 @@ namespace NorleRix
                 var platformsKey = "\"platforms\":";
                 var pIdx = json.IndexOf(platformsKey, StringComparison.Ordinal);
                 if (pIdx < 0) return 0;
-                var socBk = "\"" + platform + "\":";
+                var platformKey = "\"" + platform + "\":";
                 // The platform key is searched only after "platforms":, and its block ends at the
                 // first '}'. A "build" nested inside a deeper object is cut off.
-                var bkIdx = json.IndexOf(socBk, pIdx, StringComparison.Ordinal);
-                if (bkIdx < 0) return 0;
-                var blockEnd = json.IndexOf('}', bkIdx);
+                var keyIdx = json.IndexOf(platformKey, pIdx, StringComparison.Ordinal);
+                if (keyIdx < 0) return 0;
+                var blockEnd = json.IndexOf('}', keyIdx);
                 if (blockEnd < 0) return 0;
-                var block = json.Substring(bkIdx, blockEnd - bkIdx);
+                var block = json.Substring(keyIdx, blockEnd - keyIdx);
                 var m = Regex.Match(block, "\"build\"\\s*:\\s*(\\d+)");
                 if (m.Success && int.TryParse(m.Groups[1].Value, out var n)) return n;
             }

@@ -20,21 +20,21 @@ namespace NorleRix.Features
         {
             Workbook wb = SelectionHelper.GetApp().ActiveWorkbook;
             if (wb == null) { Msg("没有打开的工作簿"); return; }
-            string fp = "";
-            try { fp = wb.Path; } catch { }
+            string folder = "";
+            try { folder = wb.Path; } catch { }
             // Path is empty for a workbook that was never saved, leaving no folder to write into.
-            if (string.IsNullOrEmpty(fp)) { Msg("当前工作簿还没有保存过，请先另存（导出的 PDF 会放在表格同目录）。"); return; }
+            if (string.IsNullOrEmpty(folder)) { Msg("当前工作簿还没有保存过，请先另存（导出的 PDF 会放在表格同目录）。"); return; }
 
             List<Worksheet> sheets = new List<Worksheet>();
             foreach (Worksheet s in wb.Worksheets) sheets.Add(s);
             // 预览：每个 sheet 取已用区域左上角最多 8 行 × 4 列
-            Dictionary<string, string> prev = new Dictionary<string, string>();
+            Dictionary<string, string> previews = new Dictionary<string, string>();
             foreach (Worksheet sheet in sheets)
             {
                 try
                 {
                     Range used = sheet.UsedRange;
-                    if (used == null) { prev[sheet.Name] = "（空表）"; continue; }
+                    if (used == null) { previews[sheet.Name] = "（空表）"; continue; }
                     int rowCount = Math.Min(used.Rows.Count, 8);
                     int colCount = Math.Min(used.Columns.Count, 4);
                     StringBuilder sb = new StringBuilder();
@@ -50,12 +50,12 @@ namespace NorleRix.Features
                         }
                         sb.AppendLine(string.Join("\t", cells));
                     }
-                    prev[sheet.Name] = sb.ToString();
+                    previews[sheet.Name] = sb.ToString();
                 }
-                catch { prev[sheet.Name] = ""; }
+                catch { previews[sheet.Name] = ""; }
             }
 
-            using (ExportPdfForm form = new ExportPdfForm(sheets.ConvertAll<string>(delegate(Worksheet s) { return s.Name; }), prev))
+            using (ExportPdfForm form = new ExportPdfForm(sheets.ConvertAll<string>(delegate(Worksheet s) { return s.Name; }), previews))
             {
                 if (form.ShowDialog() != DialogResult.OK) return;
                 List<string> chosen = form.SelectedSheets;
@@ -64,7 +64,7 @@ namespace NorleRix.Features
                 // Book1.xlsx gives Book1.pdf.
                 if (chosen.Count == sheets.Count)
                 {
-                    string combined = Path.Combine(fp, Path.GetFileNameWithoutExtension(wb.Name) + ".pdf");
+                    string combined = Path.Combine(folder, Path.GetFileNameWithoutExtension(wb.Name) + ".pdf");
                     if (File.Exists(combined) && MessageBox.Show("已存在 " + Path.GetFileName(combined) + "，覆盖？", "导出PDF", MessageBoxButtons.OKCancel, MessageBoxIcon.Question) != DialogResult.OK) return;
                     // The arguments include document properties, keep print areas, export all
                     // pages and do not open the PDF afterwards.
@@ -83,13 +83,13 @@ namespace NorleRix.Features
                         // Each character not allowed in file names becomes "_", e.g. "A/B" gives
                         // "A_B".
                         string safe = string.Join("_", sheetName.Split(Path.GetInvalidFileNameChars()));
-                        string fileName = Path.Combine(fp, safe + ".pdf");
+                        string fileName = Path.Combine(folder, safe + ".pdf");
                         // A sheet that fails to export is skipped, and ok counts only files
                         // written.
                         try { target.ExportAsFixedFormat(XlFixedFormatType.xlTypePDF, fileName, XlFixedFormatQuality.xlQualityStandard, true, false, System.Type.Missing, System.Type.Missing, false, false); ok++; } catch { }
                     }
                 }
-                Msg("已导出 " + ok + " 个 PDF 到：" + fp);
+                Msg("已导出 " + ok + " 个 PDF 到：" + folder);
             }
         }
 

@@ -321,7 +321,7 @@ namespace NorleRix.UI
             // appended line take that format.
             rtbChat.SelectionStart = rtbChat.TextLength;
             rtbChat.SelectionColor = color;
-            rtbChat.SelectionFont = new System.Drawing.Font("Microsoft YaHei", isUser ? 8.5F : 8.5F, isUser ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular);
+            rtbChat.SelectionFont = new System.Drawing.Font("Microsoft YaHei", 8.5F, isUser ? System.Drawing.FontStyle.Bold : System.Drawing.FontStyle.Regular);
             rtbChat.AppendText(prefix + text + "\n");
             rtbChat.ScrollToCaret();
         }

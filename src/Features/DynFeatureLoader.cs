@@ -269,12 +269,12 @@ namespace NorleRix.Features {
                 foreach (var kv in idx) {
                     var d = kv.Value as Dictionary<string, object>; if (d == null || !(d.ContainsKey("excel") || d.ContainsKey("exe"))) continue;
                     if (IsTrue(d, "disabled")) continue;
-                    object mcO = null; d.TryGetValue("excel", out mcO); var mcd = mcO as Dictionary<string, object>;
-                    var mcv = mcd != null && mcd.ContainsKey("minClient") ? mcd["minClient"] : null;
+                    object excelObj = null; d.TryGetValue("excel", out excelObj); var excelSection = excelObj as Dictionary<string, object>;
+                    var minClientValue = excelSection != null && excelSection.ContainsKey("minClient") ? excelSection["minClient"] : null;
                     // The item is hidden only when minClient parses and the local build is
                     // positive and lower. For example, with build 5, minClient 7 is hidden and
                     // minClient 5 is shown.
-                    int mc; if (!(mcv != null && int.TryParse(mcv.ToString(), out mc) && build > 0 && build < mc))
+                    int minClient; if (!(minClientValue != null && int.TryParse(minClientValue.ToString(), out minClient) && build > 0 && build < minClient))
                         list.Add(new RemoteItem { Id = kv.Key, Ver = Str(d, "ver") ?? "1", Name = Str(d, "name") ?? kv.Key,
                             Cat = Str(d, "cat") ?? "", Desc = Str(d, "desc") ?? "", Updated = Str(d, "updated") ?? "",
                             License = IsTrue(d, "license"), Installed = _installed != null && _installed.ContainsKey(kv.Key) });
@@ -367,9 +367,9 @@ namespace NorleRix.Features {
                 foreach (var it in mine) {
                     if (it == null || string.IsNullOrEmpty(it.Id) || !InTab(it.Id)) continue;
                     var e = IndexEntry(it.Id); if (e == null || IsTrue(e, "disabled")) continue;
-                    var exd = e.ContainsKey("excel") ? e["excel"] as Dictionary<string, object> : null;
+                    var excelSection = e.ContainsKey("excel") ? e["excel"] as Dictionary<string, object> : null;
                     // A feature that needs a newer build is left at its installed version.
-                    if (exd != null && exd.ContainsKey("minClient")) { int mc; if (int.TryParse((exd["minClient"] ?? "").ToString(), out mc) && mc > 0 && LocalBuild() < mc) continue; }
+                    if (excelSection != null && excelSection.ContainsKey("minClient")) { int minClient; if (int.TryParse((excelSection["minClient"] ?? "").ToString(), out minClient) && minClient > 0 && LocalBuild() < minClient) continue; }
                     if (NeedInstall(it.Id).Need) todo.Add(it.Id);
                 }
                 if (todo.Count == 0) { Log("自动更新：无需更新"); return; }
